@@ -1,0 +1,8 @@
+using WeldingCommon.Sequences;
+
+namespace IxdaTec.Sequences
+{
+    public class SeqAutoRunPrismaticScanner_OutParam : OutParam
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using Matrox.MatroxImagingLibrary;
+
+namespace IxdaTec.Sequences
+{
+    public class SeqVisionData_Param
+    {
+        public MIL_ID originalImageID;
+        public MIL_ID overlayImageID;
+        public bool IsSuccess;
+        public string VisionData_Foler;
+        public string CellId;
+    }
+}

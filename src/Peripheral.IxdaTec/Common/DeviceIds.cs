@@ -1,0 +1,9 @@
+using WeldingCommon;
+
+namespace IxdaTec
+{
+    class DeviceIds : CommonDeviceIds
+    {
+        public const string MassFlowMeter = "MassFlowMeter";
+    }
+}

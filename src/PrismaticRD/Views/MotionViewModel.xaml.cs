@@ -1,0 +1,8 @@
+namespace IxdaTec.Views
+{
+    enum InputType
+    {
+        keyboardInput,
+        ClickInput,
+    }
+}
