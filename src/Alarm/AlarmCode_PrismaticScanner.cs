@@ -1,5 +1,4 @@
 using Aurora.Api;
-using Aurora.PAC.ALARM;
 using WeldingCommon.Alarm;
 
 namespace IxdaTec.Alarm

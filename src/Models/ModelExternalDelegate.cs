@@ -1,10 +1,7 @@
 using System.Windows;
 using Aurora.Api;
-using WeldingCommon.Devices.AFC;
 using WeldingCommon.Views;
-using WeldingCommon.Source;
 using IxdaTec.Views;
-using IxdaTec.CommonModule.Models;
 
 
 namespace IxdaTec.Models

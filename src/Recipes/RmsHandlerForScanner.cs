@@ -9,13 +9,11 @@ using System.Windows;
 using Aurora.View;
 using System.Reactive.Linq;
 using CoreUnit.Scanner.UserControl.ScannerCanvas;
-using DB.Recipe;
 using WeldingCommon.Data;
 using WeldingCommon.RMS;
 using WeldingCommon.Settings;
 using WeldingCommon.Utils;
 using WeldingCommon.Utils.Diff;
-using AuroraRecipe = CoreUnit.Recipe.AuroraRecipe;
 
 namespace IxdaTec.Recipes
 {

@@ -1,12 +1,10 @@
 using Aurora.Api;
-using Aurora.Api.Sequence;
 using Aurora.View;
 using AuroraIO.Vendor.PAIX;
 using AuroraLaser;
 using AuroraLaser.Trumpf;
 using AuroraLaserScanner;
 using CoreUnit.Control.UserControl.Canvas;
-using CoreUnit.Scanner.Settings;
 using CoreUnit.Scanner.UserControl.ScannerCanvas;
 using IxdaTec.Device;
 using IxdaTec.Device.IO;
@@ -105,7 +103,7 @@ namespace IxdaTec.Sequences
 
         public SequenceBuilder Builder()
         {
-            var _builder = new SequenceBuilder(sequenceTimeout: 1000, timeoutEnable: true, logLevel: LogLevel.Debug);
+            var _builder = new SequenceBuilder(1000, true, LogLevel.Debug);
 
             _builder.AddAction(SEQ_ENTER, Sequence_Enter);
             _builder.AddAction(SEQ_CHECK_INIT_CONDITION, CheckInitCondition);

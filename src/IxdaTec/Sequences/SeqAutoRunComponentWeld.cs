@@ -8,29 +8,15 @@ using AuroraLaser;
 using AuroraLaserScanner;
 using CoreUnit.Control.UserControl.Canvas;
 using CoreUnit.Scanner.UserControl.ScannerCanvas;
-using LaserSafetyAssessmentW;
-using Marking.OmronCameraLibrary;
 using Matrox.MatroxImagingLibrary;
 using IxdaTec.Device;
-using Vision.FeatureFinder;
 using WeldingCommon;
 using WeldingCommon.Alarm;
-using WeldingCommon.Laser;
-using WeldingCommon.Log.Manager;
 using WeldingCommon.Sequences;
 using WeldingCommon.Settings;
-using WeldingCommon.Settings.Files.DataBase;
-using WeldingCommon.Shape;
-using WeldingCommon.WordInformation;
 using VisionCommon;
 using static WeldingCommon.Status;
-using WeldingCommon.Laser.Item;
-using WeldingCommon.Sequences.BaseStructure;
 using WeldingCommon.Alarm;
-using Vision.BaseVision;
-using VisionFeatureFinder;
-using VisionMIL;
-using VisionMIL.Utility;
 
 namespace IxdaTec.Sequences
 {
@@ -240,7 +226,7 @@ namespace IxdaTec.Sequences
 
             _InitParam = param.Param as SeqAutoRunPrismaticScanner_InitParam;
 
-            _SystemParameter = context.GetSetting<WeldingCommon.Settings.SystemParameter>("SystemParameterTELVINIX");
+            _SystemParameter = context.GetSetting<WeldingCommon.Settings.SystemParameter>("SystemParameterILSOS");
 
             InitDev(context);
 
@@ -277,7 +263,7 @@ namespace IxdaTec.Sequences
                 DateTime startAoutRunTime = DateTime.Now;
 
                 context.PutValue(ContextKey.KEY_SEQUENCE_START_TIME, startAoutRunTime);                
-                return SEQ_SAVE_RESULT_DATA;
+                return SEQ_GET_PLC_WELD_READY_REQ_ON;
             }
         }
 
@@ -300,7 +286,7 @@ namespace IxdaTec.Sequences
             if(_SystemParameter.SequenceType == eSequenceType.Component)
             {
                 Log.I($"{SEQ_CHECK_CELL_INFO_RECEIVE}", nameof(CheckCellInfoReceive));
-                return SEQ_CHECK_CELL_INFO_RECEIVE;
+                return SEQ_SET_PARAMS_RECEIVE_CELL_INFO_SEQ;
             }
             else
             {
@@ -527,6 +513,8 @@ namespace IxdaTec.Sequences
 
         private bool InitSequenceVariable(SequenceContext context)
         {
+            _ScannerCanvasUserCtrl = WeldingCommon.Utils.CommonHelper.GetMainPage().ScannerCanvasCtrlTeaching;
+            _PageNo = 1;
             return true;
         }
 
@@ -535,6 +523,7 @@ namespace IxdaTec.Sequences
             _Scanner = context.GetLaserScanner();
             _Laser = context.GetLaser();
             _PLC = context.GetPLC() as PLCControllerPrismaticScanner;
+            _IO = context.GetIOUnit();
         }
 
         private bool CheckDeviceReady(SequenceContext context)
@@ -583,11 +572,18 @@ namespace IxdaTec.Sequences
         {
             x = 0.0;
             y = 0.0;
+            switch (FirstObject(_ScannerCanvasUserCtrl.Model.Layers[_PageNo - 1].Objects))
+            {
+                case Arc arc: (x, y) = (arc.Center.X, arc.Center.Y); break;
+                case Dot dot: (x, y) = (dot.P1.X, dot.P1.Y); break;
+                case Spline spline: (x, y) = (spline.Center.X, spline.Center.Y); break;
+                case Line line: (x, y) = ((line.P1.X + line.P2.X) / 2, (line.P1.Y + line.P2.Y) / 2); break;
+            }
         }
 
         private void ChangeRecipes(short pageNo)
         {
-            
+            _PageNo = pageNo;
         }
 
         private bool RestoreDeviceStatus()
@@ -624,7 +620,7 @@ namespace IxdaTec.Sequences
             _SystemParameter.TodayProductCount = _TodayProduct;
             _SystemParameter.TotalProductCount = _TotalProduct;
 
-            context.Settings.Save("SystemParameterTELVINIX", _SystemParameter, "SeqAutoRunLHS_New");
+            context.Settings.Save("SystemParameterILSOS", _SystemParameter, "SeqAutoRunLHS_New");
         }
 
         private void UpdateProductInfoForView()

@@ -1,5 +1,8 @@
 using Aurora.Api;
 using Aurora.View;
+using AuroraIO;
+using AuroraLaser;
+using AuroraLaserScanner;
 using CoreUnit.Control.UserControl.Canvas;
 using CoreUnit.Scanner.UserControl.ScannerCanvas;
 using IxdaTec.Device;
@@ -16,7 +19,6 @@ using VisionCommon;
 using WeldingCommon;
 using WeldingCommon.Alarm;
 using WeldingCommon.Data;
-using WeldingCommon.Devices.PLCBase;
 using WeldingCommon.Models;
 using WeldingCommon.Sequences;
 using WeldingCommon.Sequences.Main;
@@ -320,7 +322,7 @@ namespace IxdaTec.Sequences
         {
             Log.I("SeqAutoRunPrismaticScanner Start", nameof(Sequence_Enter));
             _InitParam = param.Param as SeqAutoRunPrismaticScanner_InitParam;
-            _SystemParameter = WeldingCommon.Sequences.SequenceContextEx.GetSetting<SystemParameter>(context, "SystemParameterTELVINIX");
+            _SystemParameter = WeldingCommon.Sequences.SequenceContextEx.GetSetting<SystemParameter>(context, "SystemParameterILSOS");
             _SequenceSetting = WeldingCommon.Sequences.SequenceContextEx.GetSetting<SequenceSetting>(context, "Sequence");
             // Device Instance
             InitDev(context);
@@ -1153,7 +1155,7 @@ namespace IxdaTec.Sequences
             table.Columns.Add("(Pre - Post) RMS", typeof(double));
             table.Columns.Add("Score", typeof(double));
 
-            SystemParameter systemParameter = (context.Settings["SystemParameterTELVINIX"] as SystemParameter);
+            SystemParameter systemParameter = (context.Settings["SystemParameterILSOS"] as SystemParameter);
             var (preX, preY) = TargetObjectCenterPosition;
             var (postX, postY) = (_OffsetXfromModelFinder, _OffsetYfromModelFinder);
             var (dX, dY) = (preX - postX, preY - postY);
@@ -1450,7 +1452,7 @@ namespace IxdaTec.Sequences
         {
             if (_Laser.GetLaserReady())
                 _Laser.LaserOff();
-            WeldingCommon.Status.SetStatus(eEqpStatus.Idle);
+            WeldingCommon.Status.SetStatus(eEqpStatus.IDLE);
             _PLC.WriteBit(PLCControllerPrismaticScanner.eBitOutput.PC_AUTO_STATUS, false);
             InitializePlcBits();
         }
@@ -1458,7 +1460,7 @@ namespace IxdaTec.Sequences
 
         private void UpdateProductCount(SequenceContext context)
         {
-            _SystemParameter = WeldingCommon.Sequences.SequenceContextEx.GetSetting<SystemParameter>(context, "SystemParameterTELVINIX");
+            _SystemParameter = WeldingCommon.Sequences.SequenceContextEx.GetSetting<SystemParameter>(context, "SystemParameterILSOS");
             _TodayProduct = _SystemParameter.TodayProductCount;
             _TotalProduct = _SystemParameter.TotalProductCount;
 
@@ -1476,7 +1478,7 @@ namespace IxdaTec.Sequences
             _SystemParameter.TotalProductCount = _TotalProduct;
             _WeldEndTime = DateTime.Now;
             _SystemParameter.LastProductTime = _WeldEndTime;
-            context.Settings.Save("SystemParameterTELVINIX", _SystemParameter, "SeqAutoRunPrismaticScanner_New");
+            context.Settings.Save("SystemParameterILSOS", _SystemParameter, "SeqAutoRunPrismaticScanner_New");
         }
 
         private void UpdateProductInfoForView()

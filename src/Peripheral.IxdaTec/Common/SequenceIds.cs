@@ -1,8 +1,6 @@
 using Aurora.Api;
-using Aurora.Api.Const;
 using WeldingCommon.Sequences;
 using WeldingCommon;
-using WeldingCommon.Sequences.Auto;
 
 namespace IxdaTec
 {

@@ -5,7 +5,6 @@ using Aurora.Api.Services;
 using Aurora.View;
 using IxdaTec;
 using IxdaTec.Alarm;
-using IxdaTec.Config;
 using IxdaTec.Device;
 using IxdaTec.Device.IO;
 using IxdaTec.Models;
@@ -20,32 +19,19 @@ using System;
 using System.Reactive.Linq;
 using AuroraPLC.Views;
 using AuroraIO;
-using AuroraIO.IO;
 using AuroraIO.View;
 using WeldingCommon;
 using WeldingCommon.Alarm;
-using WeldingCommon.Mojo.CloudContextModule;
-using WeldingCommon.Mojo.CloudContextModule.ContextHelpers;
-using WeldingCommon.Mojo.CloudContextModule.PredictHelper;
 using WeldingCommon.Recipes;
 using WeldingCommon.Sequences;
-using WeldingCommon.Services.VisionTrigger;
 using WeldingCommon.Utils;
-using WeldingCommon.Utils.AdditionalAlarm;
-using WeldingCommon.Utils.Helper;
 using WeldingCommon.Views;
-using WeldingCommon.Views.Interlock;
 using WeldingCommon.Views.Manual;
 using WeldingCommon.Views.Recipes.History;
 using EventMsg = Aurora.Api.EventMessage;
-using BraneVio.Models;
 using System.Windows;
 using CoreUnit.Scanner;
 using VisionCommon;
-using WeldingCommon.Mojo.Models;
-using Mojo;
-using WeldingCommon.Mojo.ChartBuilder;
-using DataService = WeldingCommon.Mojo.CloudContextModule.DataService;
 
 namespace IxdaTec
 {
@@ -89,6 +75,7 @@ namespace IxdaTec
             }
 
             AuroraEx.RchHandler(AuroraEnv.RecipeManager).RegistryDeviceHandler(AuroraEnv);
+            new IxdaTec.Recipes.RMSHandlerForScanner().RegistryDeviceHandler(AuroraEnv);
 
             AuroraEnv.SequenceEntry["SeqAlarmMonitor"].Start();
             AuroraEnv.SequenceEntry["SeqStatusMonitor"].Start();
@@ -232,6 +219,9 @@ namespace IxdaTec
             register.Invoke("SeqAlarmMonitor", _SeqAlarmMonitor_Builder);
             register.Invoke("SeqStatusMonitor", SeqStatusMonitor.Builder());
             register.Invoke("SeqAutoRunTDC", _SeqAutoRunTDC_Builder);
+            register.Invoke(SequenceIds.SeqAutoRunComponentWeld, _SeqAutoRunComponentWeld_Builder);
+            register.Invoke(SequenceIds.SeqEventQTest, new SeqEventQTest().Builder());
+            register.Invoke(SequenceIds.SeqStreamTest, SeqStreamTest.Builder());
             #endregion
 
         }
@@ -343,7 +333,7 @@ namespace IxdaTec
                                      .ObserveOnDispatcher()
                                      .Subscribe(status =>
                                         {
-                                            if (status == eEqpStatus.AutoRunning)
+                                            if (status == eEqpStatus.AUTORUN)
                                             {
                                                 AuroraEnv.ViewManager.ChangeMenu("Auto Run", "");
                                                 AuroraEnv.ViewManager.MainMenuEnable(false, "Recipe");

@@ -1,5 +1,4 @@
 using Aurora.Api;
-using Aurora.Api.Const;
 using WeldingCommon;
 
 namespace IxdaTec

@@ -5,7 +5,6 @@ using System.Threading;
 using Aurora.Api;
 using AuroraLaser;
 using CoreUnit.Control.UserControl.Canvas;
-using CoreUnit.Control.UserControl.Canvas.IO;
 using CoreUnit.Scanner.UserControl.ScannerCanvas;
 using System.Windows;
 using WeldingCommon.Devices;
@@ -16,8 +15,6 @@ using WeldingCommon.Settings;
 using Point = System.Windows.Point;
 using AuroraLaser.Trumpf;
 using Aurora;
-using Scanner.Param;
-using LBAD;
 
 namespace IxdaTec.Sequences
 {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Aurora;
 using Aurora.Api;
-using Aurora.ResourceLocator;
-using AuroraLaserScanner.Api;
 using WeldingCommon.Devices;
 using WeldingCommon.Sequences;
 using static WeldingCommon.Devices.PLCController;

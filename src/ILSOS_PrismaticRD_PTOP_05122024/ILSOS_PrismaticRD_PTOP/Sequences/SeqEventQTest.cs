@@ -181,7 +181,7 @@ namespace IxdaTec.Sequences
             _PatternResult = _PatternAgent.Find(_PatternInfo, _GrabImage, _CameraDisplay, null);
             _PatternAgent.Draw(_PatternInfo, _PatternResult, _CameraDisplay);
 
-            if(_PatternResult.Status== eFoundStatus.Success)
+            if(_PatternResult.Status== eFoundStatus.Found)
             {
                 _PatternAgent.Draw(_PatternInfo, _PatternResult, _CameraDisplay);
                 _SuccessVisionCompension = true;

@@ -1,4 +1,3 @@
-using Aurora.Util;
 using System.IO;
 using WeldingCommon.Data;
 using Aurora.Api;

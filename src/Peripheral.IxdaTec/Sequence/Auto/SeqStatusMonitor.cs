@@ -1,5 +1,4 @@
 using Aurora.Api;
-using Aurora.Api.Const;
 using AuroraIO;
 using AuroraLaser;
 using AuroraPLC;
@@ -7,7 +6,6 @@ using IxdaTec.Device;
 using System.Collections.Generic;
 using System.Threading;
 using WeldingCommon.Alarm;
-using WeldingCommon.Message;
 using WeldingCommon.Settings;
 using WeldingCommon.Utils;
 

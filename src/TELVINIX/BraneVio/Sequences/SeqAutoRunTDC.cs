@@ -1,17 +1,11 @@
 using Aurora;
 using Aurora.Api;
 using Aurora.Api.Manager;
-using Aurora.ThirdParty.Autofac;
 using Aurora.View;
 using AuroraIO;
 using AuroraIO.AJINEXTEK.AjinIO;
 using AuroraLaserScanner;
-using AuroraPLC.PLCBase;
-using AuroraPLC.PLCVendor.Mitsubishi;
-using AuroraPLC.PLCVendor.Mitsubishi.MelsecMCProtocols;
 using CoreUnit.Control.UserControl.Canvas;
-using CoreUnit.Devices.LaserScanner;
-using CoreUnit.GUI;
 using CoreUnit.Scanner.UserControl.ScannerCanvas;
 using IxdaTec.Device;
 using System;
@@ -21,22 +15,12 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using WeldingCommon;
-using WeldingCommon.Algorithms;
-using WeldingCommon.MachineControl;
 using WeldingCommon.Sequences;
 using WeldingCommon.Settings;
 using WeldingCommon.Utils;
-using static AuroraOCT.OCT.Device.OCTControllerOctaPiRFast;
-using static BraneVio.Sequences.SeqLaserWizardTDC;
 using static IxdaTec.Device.PLCControllerPrismaticScanner;
-using static IxdaTec.Sequences.SeqOctaLbad;
-using static WeldingCommon.Algorithms.CanvasHelper;
-using static WeldingCommon.Sequences.AutoRunTeachingHelper;
 using static WeldingCommon.Sequences.CommonSequenceManager;
-using static WeldingCommon.Sequences.DeviceControlHelper;
-using static WeldingCommon.Sequences.RecipeManagementHelper;
 using static WeldingCommon.Sequences.SeqTeachingRun_InitParam;
-using static WeldingCommon.Sequences.WeldingProcessHelper;
 using static WeldingCommon.Settings.SystemParameter;
 using static WeldingCommon.Utils.CommonHelper;
 
@@ -144,7 +128,7 @@ namespace BraneVio.Sequences
             var main = WeldingCommon.Utils.CommonHelper.GetMainPage();
 
             _ScannerCanvasUserCtrl = main.ScannerCanvasCtrlTeaching;
-            _WeldingScannerListNo = eListNo.List_1;
+            _WeldingScannerListNo = eListNo.List1;
 
             if (_InitParam.IsObjectSelectAll)
             {
@@ -166,7 +150,7 @@ namespace BraneVio.Sequences
 
         public SeqAutoRunTDC()
         {
-            _SystemParameter = Aurora.ApplicationExt.AuroraEnv(Application.Current).SettingEntry["SystemParameterTELVINIX"] as SystemParameter;
+            _SystemParameter = Aurora.ApplicationExt.AuroraEnv(Application.Current).SettingEntry["SystemParameterILSOS"] as SystemParameter;
         }
 
         #region ▶ Common Logic
@@ -442,10 +426,10 @@ namespace BraneVio.Sequences
             }
             else if (plcPageNo == 2)
             {
-                _PLC.WriteBit(eBitOutput.PC_WELD_READY_ACK_P, true);
-                _PLC.WriteBit(eBitOutput.PC_WELD_BUSY_P, true);
+                _PLC.WriteBit(eBitOutput.PC_WELD_P_READY_REQ, true);
+                _PLC.WriteBit(eBitOutput.PC_WELD_P_BUSY, true);
                 Thread.Sleep(200);
-                _PLC.WriteBit(eBitOutput.PC_WELD_COMPLETE_P, false);
+                _PLC.WriteBit(eBitOutput.PC_WELD_P_COMP_ACK, false);
                 Thread.Sleep(5);
 
                 Log.I($"[WaitWeldingStart] WriteBit Cathode Welding Ready REQ TRUE", nameof(WaitWeldingStart));
@@ -539,13 +523,13 @@ namespace BraneVio.Sequences
             }
             else if (plcPageNo == 2)
             {
-                _PLC.WriteBit(eBitOutput.PC_WELD_READY_ACK_P, false);
+                _PLC.WriteBit(eBitOutput.PC_WELD_P_READY_REQ, false);
                 Log.I("[PLCInterface] PageNo[2] READY_REQ false", nameof(ExecuteWelding));
                 Thread.Sleep(5);
-                _PLC.WriteBit(eBitOutput.PC_WELD_BUSY_P, false);
+                _PLC.WriteBit(eBitOutput.PC_WELD_P_BUSY, false);
                 Log.I("[PLCInterface] PageNo[2] BUSY false", nameof(ExecuteWelding));
                 Thread.Sleep(5);
-                _PLC.WriteBit(eBitOutput.PC_WELD_COMPLETE_P, true);
+                _PLC.WriteBit(eBitOutput.PC_WELD_P_COMP_ACK, true);
                 Log.I("[PLCInterface] PageNo[2] COMP_ACK true", nameof(ExecuteWelding));
                 Thread.Sleep(5);
             }
@@ -667,9 +651,9 @@ namespace BraneVio.Sequences
             _PLC.WriteBit(eBitOutput.PC_WELD_COMPLETE, false);
             Log.I($"[PLCInterface]PC Anod Bit Off", nameof(RestoreDeviceStatus));
 
-            _PLC.WriteBit(eBitOutput.PC_WELD_READY_ACK_P, false);
-            _PLC.WriteBit(eBitOutput.PC_WELD_BUSY_P, false);
-            _PLC.WriteBit(eBitOutput.PC_WELD_COMPLETE_P, false);
+            _PLC.WriteBit(eBitOutput.PC_WELD_P_READY_REQ, false);
+            _PLC.WriteBit(eBitOutput.PC_WELD_P_BUSY, false);
+            _PLC.WriteBit(eBitOutput.PC_WELD_P_COMP_ACK, false);
             Log.I($"[PLCInterface]PC Cathode Bit Off", nameof(RestoreDeviceStatus));
 
             Log.I($"[RestoreDeviceStatus] 노드 End", nameof(RestoreDeviceStatus));
@@ -793,11 +777,11 @@ namespace BraneVio.Sequences
 
             Log.I($"[PLCInterface] Start AutoRun PLC Bit Initialize", nameof(InitAutoRunBit));
 
-            _PLC.WriteBit(eBitOutput.PC_WELD_READY_ACK_P, false);
+            _PLC.WriteBit(eBitOutput.PC_WELD_P_READY_REQ, false);
             Log.I($"[PLCInterface]SET (+)PC_WELD_READY_ACK False", nameof(InitAutoRunBit));
-            _PLC.WriteBit(eBitOutput.PC_WELD_BUSY_P, false);
+            _PLC.WriteBit(eBitOutput.PC_WELD_P_BUSY, false);
             Log.I($"[PLCInterface]SET (+)PC_WELD_BUSY False", nameof(InitAutoRunBit));
-            _PLC.WriteBit(eBitOutput.PC_WELD_COMPLETE_P, false);
+            _PLC.WriteBit(eBitOutput.PC_WELD_P_COMP_ACK, false);
             Log.I($"[PLCInterface]SET (+)PC_WELD_COMPLETE False", nameof(InitAutoRunBit));
             _PLC.WriteBit(eBitOutput.PC_AUTO_STATUS_P, true);
             Log.I($"[PLCInterface]SET (+)PC_AUTO_STATUS True", nameof(InitAutoRunBit));
@@ -847,16 +831,15 @@ namespace BraneVio.Sequences
             Log.I($"[OnSeqActionStop] PLC ANODE(-) Output All false", nameof(OnSeqActionStop));
 
             _PLC.WriteBit(eBitOutput.PC_AUTO_STATUS_P, false);
-            _PLC.WriteBit(eBitOutput.PC_WELD_READY_ACK_P, false);
-            _PLC.WriteBit(eBitOutput.PC_WELD_COMPLETE_P, false);
-            _PLC.WriteBit(eBitOutput.PC_WELD_BUSY_P, false);
+            _PLC.WriteBit(eBitOutput.PC_WELD_P_READY_REQ, false);
+            _PLC.WriteBit(eBitOutput.PC_WELD_P_COMP_ACK, false);
+            _PLC.WriteBit(eBitOutput.PC_WELD_P_BUSY, false);
             Log.I($"[OnSeqActionStop] PLC Cathod(+) Output  All false", nameof(OnSeqActionStop));
 
             _PLC.WriteBit(eBitOutput.PC_PAGE_CHANGE_COMPLETE, false);
             Log.I($"[OnSeqActionStop] PLC IO Output PAGECHANGE Init", nameof(OnSeqActionStop));
 
             _PLC.WriteDWord(eWordOutput.PC_ERROR_CODE, 0);
-            _PLC.WriteDWord(eWordInput.PLC_ERROR_REASON, 0);
             Log.I($"[OnSeqActionStop] PLC IO Output Word Init", nameof(OnSeqActionStop));
 
             Log.I($"[PLCInterface] PC All Bit Off (Auto, ReadyAck, Busy, Complete)", nameof(OnSeqActionStop));

@@ -1,5 +1,4 @@
 using Aurora.Api;
-using Aurora.Api.Const;
 using AuroraIO.AJINEXTEK.AjinIO;
 using AuroraLaser;
 using AuroraLaser.Trumpf;
@@ -14,7 +13,6 @@ using WeldingCommon.Alarm;
 using AuroraChiller;
 using AuroraOCT;
 using AuroraLBAD;
-using AuroraLBAD.Thorlabs.BasdMRX;
 using static IxdaTec.Device.IO.PAIX_PrismaticScanner;
 using static AuroraPLC.PLCBase;
 using Aurora;

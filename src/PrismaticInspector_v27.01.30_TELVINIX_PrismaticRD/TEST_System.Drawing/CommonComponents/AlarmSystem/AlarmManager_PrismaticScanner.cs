@@ -1,7 +1,6 @@
 using Aurora;
 using Aurora.Api;
 using Aurora.Framework.Alarm;
-using Aurora.Framework.DataStructures;
 using WeldingCommon.Alarm;
 
 namespace IxdaTec.Alarm

@@ -1,0 +1,28 @@
+// Plain stand-in for the device library AuroraChiller: reports connected once activated, no fault.
+namespace AuroraChiller
+{
+    public class SmcChiller : Aurora.Api.IDevice
+    {
+        private readonly string _DeviceId;
+
+        public SmcChiller(string deviceId, bool isSimul)
+        {
+            _DeviceId = deviceId;
+            IsSimul = isSimul;
+        }
+
+        public bool IsSimul { get; set; }
+
+        public bool IsActivated { get; set; }
+
+        public bool GetConnected()
+        {
+            return IsActivated;
+        }
+
+        public bool GetChillerRunningFlag()
+        {
+            return false;
+        }
+    }
+}
