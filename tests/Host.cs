@@ -1,4 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CoreUnit.Control.UserControl.Canvas;
+using CoreUnit.Scanner.UserControl.ScannerCanvas;
+using WeldingCommon.Utils;
 using System.Diagnostics;
 using System.Threading;
 using Aurora;
@@ -52,6 +58,32 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
         internal static void PlcBit(PLCControllerPrismaticScanner.eBitInput bit, bool on) => Plc.WriteBit((int)bit, on, PLCBase.ePLCDevice.M, false);
         internal static void PlcWord(PLCControllerPrismaticScanner.eWordInput word, short value) => Plc.WriteWord((int)word, value, PLCBase.ePLCDevice.D, false);
         internal static bool PcBit(PLCControllerPrismaticScanner.eBitOutput bit) => Plc.ReadOutBit(bit).Item2;
+
+        internal static void ResetAlarms() => ((AlarmService)Env.AlarmService).ResetAll();
+        internal static bool AlarmIsSet(int code) => ((AlarmService)Env.AlarmService).IsSet(code);
+
+        internal static ScannerCanvasUserCtrl Canvas => CommonHelper.GetMainPage().ScannerCanvasCtrlTeaching;
+
+        // The drawing on the teaching canvas: one layer (page) per list of objects.
+        internal static void Drawing(params List<IDrawObject>[] pages)
+        {
+            Canvas.Model.Layers = pages.Select((objects, i) => (ICanvasLayer)new CanvasLayer { No = i + 1, Objects = objects }).ToList();
+            Canvas.Model.ActiveLayer = Canvas.Model.Layers[0];
+        }
+
+        internal static string TempFolder(string name)
+        {
+            var path = Path.Combine(Path.GetTempPath(), "ilsos-tests", name + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        internal static void StopAndWait(string name)
+        {
+            var sequence = Env.SequenceEntry[name];
+            sequence.Stop();
+            Assert.True(WaitUntil(() => sequence.RunState != SequenceRunState.Running), $"{name} did not stop");
+        }
 
         internal static bool WaitUntil(Func<bool> condition, int timeoutMs = 10000)
         {
