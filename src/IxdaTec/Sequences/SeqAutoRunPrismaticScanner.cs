@@ -461,8 +461,8 @@ namespace IxdaTec.Sequences
             }
 
             // Get Cell Information
-            WeldingCommon.Status.GetProcessingWeldingData().CellId = _PLC.CellId();
-            WeldingCommon.Status.GetProcessingWeldingData().LotId = _PLC.LotId();
+            WeldingCommon.Status.GetProcessingWeldingData().CellId = _CellId = _PLC.CellId();
+            WeldingCommon.Status.GetProcessingWeldingData().LotId = _LotId = _PLC.LotId();
 
             // Update Step Check
             if (_FirstUpdateStep)
