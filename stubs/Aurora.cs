@@ -133,9 +133,14 @@ namespace Aurora
             }
         }
 
+        // Registering a name again replaces its service: the next look-up makes a new one.
         public void Register(string name, Func<object> ctor, object config)
         {
-            lock (_Ctors) _Ctors[name] = ctor;
+            lock (_Ctors)
+            {
+                _Ctors[name] = ctor;
+                _Made.Remove(name);
+            }
         }
     }
 
@@ -300,8 +305,8 @@ namespace Aurora
             new Thread(() =>
             {
                 var result = SequenceRunner.Run(_Builder, context, new SequenceActionResult { Param = param });
-                try { onCompleted?.Invoke(result); }
-                finally { RunState = SequenceRunState.Idle; }
+                RunState = SequenceRunState.Idle;
+                onCompleted?.Invoke(result);
             })
             { IsBackground = true, Name = _Id }.Start();
         }
