@@ -18,6 +18,21 @@ namespace Aurora.Api.Services
         object FromText(string text);
     }
 
+    // An endpoint's parsers per message id or topic, and its listener.
+    internal class StreamRoutes<TListener> where TListener : class
+    {
+        readonly Dictionary<string, IStreamParser[]> _Parsers = new Dictionary<string, IStreamParser[]>();
+        public TListener Listener;
+
+        public void Add(string id, params object[] parsers)
+        {
+            lock (StreamTables.Sync) _Parsers[id] = parsers.Select(p => p as IStreamParser).ToArray();
+        }
+
+        public IStreamParser[] For(string id) =>
+            id != null && _Parsers.TryGetValue(id, out var parsers) && parsers.All(p => p != null) ? parsers : null;
+    }
+
     internal static class StreamTables
     {
         public static readonly object Sync = new object();
@@ -25,76 +40,57 @@ namespace Aurora.Api.Services
         public static readonly List<StreamSub> Subs = new List<StreamSub>();
         public static readonly List<StreamBroadcastSub> BroadcastSubs = new List<StreamBroadcastSub>();
         public static readonly Logger Log = new Logger("StreamService");
+
+        // Hands the data through the publisher's parser, as text, to each subscriber with a parser for the topic and a listener.
+        public static bool Publish<TListener>(bool activated, IStreamParser[] parser, string topic, object data,
+            Func<IEnumerable<StreamRoutes<TListener>>> subscribers, Action<TListener, object> deliver) where TListener : class
+        {
+            if (!activated || parser == null) return false;
+            List<(IStreamParser Parser, TListener Listener)> targets;
+            lock (Sync) targets = subscribers().Where(s => s.For(topic) != null && s.Listener != null).Select(s => (s.For(topic)[0], s.Listener)).ToList();
+            var text = parser[0].ToText(data);
+            foreach (var (subParser, listener) in targets)
+            {
+                try { deliver(listener, subParser.FromText(text)); }
+                catch (Exception e) { Log.E($"{topic}: {e.Message}", nameof(Publish)); }
+            }
+            return true;
+        }
     }
 
     public class StreamServer
     {
-        private readonly Dictionary<string, (IStreamParser Request, IStreamParser Reply)> _Parsers = new Dictionary<string, (IStreamParser Request, IStreamParser Reply)>();
-        private Func<string, string, string, object, object> _Listener;
+        internal readonly string Name;
+        internal readonly StreamRoutes<Func<string, string, string, object, object>> Routes = new StreamRoutes<Func<string, string, string, object, object>>();
 
-        public StreamServer(string name)
-        {
-            Name = name;
-        }
+        public StreamServer(string name) => Name = name;
 
-        internal string Name { get; }
         public bool IsActivated { get; private set; }
 
+        // Fails (-1) while another server holds the name.
         public int Activate()
         {
             lock (StreamTables.Sync)
             {
-                if (StreamTables.Servers.TryGetValue(Name, out var other) && other != this)
-                {
-                    return -1;
-                }
+                if (StreamTables.Servers.TryGetValue(Name, out var other) && other != this) return -1;
                 StreamTables.Servers[Name] = this;
                 IsActivated = true;
                 return 0;
             }
         }
 
-        public void AddParser(string messageId, object requestParser, object replyParser)
-        {
-            lock (StreamTables.Sync)
-            {
-                _Parsers[messageId] = (requestParser as IStreamParser, replyParser as IStreamParser);
-            }
-        }
+        public void AddParser(string messageId, object requestParser, object replyParser) => Routes.Add(messageId, requestParser, replyParser);
 
-        public void SetListener(Func<string, string, string, object, object> listener)
-        {
-            lock (StreamTables.Sync)
-            {
-                _Listener = listener;
-            }
-        }
-
-        internal bool TryGetHandler(string messageId, out IStreamParser request, out IStreamParser reply, out Func<string, string, string, object, object> listener)
-        {
-            request = null;
-            reply = null;
-            listener = _Listener;
-            if (!_Parsers.TryGetValue(messageId, out var parsers))
-            {
-                return false;
-            }
-            request = parsers.Request;
-            reply = parsers.Reply;
-            return request != null && reply != null && listener != null;
-        }
+        public void SetListener(Func<string, string, string, object, object> listener) => Routes.Listener = listener;
     }
 
     public class StreamClient
     {
-        private readonly Dictionary<string, (IStreamParser Request, IStreamParser Reply)> _Parsers = new Dictionary<string, (IStreamParser Request, IStreamParser Reply)>();
+        readonly string _Name;
+        readonly StreamRoutes<object> _Routes = new StreamRoutes<object>();
 
-        public StreamClient(string name)
-        {
-            Name = name;
-        }
+        public StreamClient(string name) => _Name = name;
 
-        internal string Name { get; }
         public bool IsActivated { get; private set; }
 
         public int Activate()
@@ -103,53 +99,28 @@ namespace Aurora.Api.Services
             return 0;
         }
 
-        public void AddParser(string messageId, object requestParser, object replyParser)
-        {
-            lock (StreamTables.Sync)
-            {
-                _Parsers[messageId] = (requestParser as IStreamParser, replyParser as IStreamParser);
-            }
-        }
+        public void AddParser(string messageId, object requestParser, object replyParser) => _Routes.Add(messageId, requestParser, replyParser);
 
+        // The request goes as text to the server of the same name; its reply comes back the same way.
         public object RequestNReply(object request, string messageId)
         {
-            IStreamParser clientRequest, clientReply, serverRequest, serverReply;
-            Func<string, string, string, object, object> listener;
+            IStreamParser[] mine, theirs;
+            StreamServer server;
             lock (StreamTables.Sync)
             {
-                if (!IsActivated || messageId == null)
-                {
-                    return null;
-                }
-                if (!StreamTables.Servers.TryGetValue(Name, out var server) || !server.IsActivated)
-                {
-                    return null;
-                }
-                if (!_Parsers.TryGetValue(messageId, out var parsers) || parsers.Request == null || parsers.Reply == null)
-                {
-                    return null;
-                }
-                if (!server.TryGetHandler(messageId, out serverRequest, out serverReply, out listener))
-                {
-                    return null;
-                }
-                clientRequest = parsers.Request;
-                clientReply = parsers.Reply;
+                if (!IsActivated || !StreamTables.Servers.TryGetValue(_Name, out server) || !server.IsActivated) return null;
+                mine = _Routes.For(messageId);
+                theirs = server.Routes.For(messageId);
             }
-
+            if (mine == null || theirs == null || server.Routes.Listener == null) return null;
             try
             {
-                object data = serverRequest.FromText(clientRequest.ToText(request));
-                object reply = listener(Name, messageId, messageId, data);
-                if (reply == null)
-                {
-                    return null;
-                }
-                return clientReply.FromText(serverReply.ToText(reply));
+                var reply = server.Routes.Listener(_Name, messageId, messageId, theirs[0].FromText(mine[0].ToText(request)));
+                return reply == null ? null : mine[1].FromText(theirs[1].ToText(reply));
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                StreamTables.Log.E($"{Name}/{messageId}: {ex.Message}", nameof(RequestNReply));
+                StreamTables.Log.E($"{_Name}/{messageId}: {e.Message}", nameof(RequestNReply));
                 return null;
             }
         }
@@ -157,14 +128,11 @@ namespace Aurora.Api.Services
 
     public class StreamPub
     {
-        private readonly Dictionary<string, IStreamParser> _Parsers = new Dictionary<string, IStreamParser>();
+        readonly string _Name;
+        readonly StreamRoutes<object> _Routes = new StreamRoutes<object>();
 
-        public StreamPub(string name)
-        {
-            Name = name;
-        }
+        public StreamPub(string name) => _Name = name;
 
-        internal string Name { get; }
         public bool IsActivated { get; private set; }
 
         public int Activate()
@@ -173,110 +141,46 @@ namespace Aurora.Api.Services
             return 0;
         }
 
-        public void AddParser(string topic, object parser)
-        {
-            lock (StreamTables.Sync)
-            {
-                _Parsers[topic] = parser as IStreamParser;
-            }
-        }
+        public void AddParser(string topic, object parser) => _Routes.Add(topic, parser);
 
-        public bool Publish(object data, string topic)
-        {
-            IStreamParser parser;
-            List<(IStreamParser Parser, Action<string, string, object> Listener)> targets;
-            lock (StreamTables.Sync)
-            {
-                if (!IsActivated || topic == null || !_Parsers.TryGetValue(topic, out parser) || parser == null)
-                {
-                    return false;
-                }
-                targets = new List<(IStreamParser Parser, Action<string, string, object> Listener)>();
-                foreach (var sub in StreamTables.Subs.Where(s => s.Name == Name && s.Matches(topic)))
-                {
-                    if (sub.TryGetHandler(topic, out var subParser, out var listener))
-                    {
-                        targets.Add((subParser, listener));
-                    }
-                }
-            }
-
-            string text = parser.ToText(data);
-            foreach (var target in targets)
-            {
-                try
-                {
-                    target.Listener(Name, topic, target.Parser.FromText(text));
-                }
-                catch (Exception ex)
-                {
-                    StreamTables.Log.E($"{Name}/{topic}: {ex.Message}", nameof(Publish));
-                }
-            }
-            return true;
-        }
+        public bool Publish(object data, string topic) =>
+            StreamTables.Publish(IsActivated, _Routes.For(topic), topic, data,
+                () => StreamTables.Subs.Where(s => s.IsActivated && s.Name == _Name && (s.TopicFilter == "#" || s.TopicFilter == topic)).Select(s => s.Routes),
+                (listener, value) => listener(_Name, topic, value));
     }
 
     public class StreamSub
     {
-        private readonly Dictionary<string, IStreamParser> _Parsers = new Dictionary<string, IStreamParser>();
-        private readonly string _TopicFilter;
-        private Action<string, string, object> _Listener;
+        internal readonly string Name;
+        internal readonly string TopicFilter;
+        internal readonly StreamRoutes<Action<string, string, object>> Routes = new StreamRoutes<Action<string, string, object>>();
 
         public StreamSub(string name, string topicFilter)
         {
             Name = name;
-            _TopicFilter = topicFilter;
+            TopicFilter = topicFilter;
         }
 
-        internal string Name { get; }
         public bool IsActivated { get; private set; }
 
         public int Activate()
         {
             lock (StreamTables.Sync)
             {
-                if (!StreamTables.Subs.Contains(this))
-                {
-                    StreamTables.Subs.Add(this);
-                }
+                if (!StreamTables.Subs.Contains(this)) StreamTables.Subs.Add(this);
                 IsActivated = true;
                 return 0;
             }
         }
 
-        public void AddParser(string topic, object parser)
-        {
-            lock (StreamTables.Sync)
-            {
-                _Parsers[topic] = parser as IStreamParser;
-            }
-        }
+        public void AddParser(string topic, object parser) => Routes.Add(topic, parser);
 
-        public void SetListener(Action<string, string, object> listener)
-        {
-            lock (StreamTables.Sync)
-            {
-                _Listener = listener;
-            }
-        }
-
-        internal bool Matches(string topic)
-        {
-            return IsActivated && (_TopicFilter == "#" || _TopicFilter == topic);
-        }
-
-        internal bool TryGetHandler(string topic, out IStreamParser parser, out Action<string, string, object> listener)
-        {
-            listener = _Listener;
-            return _Parsers.TryGetValue(topic, out parser) && parser != null && listener != null;
-        }
+        public void SetListener(Action<string, string, object> listener) => Routes.Listener = listener;
     }
 
     public class StreamBroadcastPub
     {
-        private const string From = "Broadcast";
-        private readonly Dictionary<string, IStreamParser> _Parsers = new Dictionary<string, IStreamParser>();
+        readonly StreamRoutes<object> _Routes = new StreamRoutes<object>();
 
         public bool IsActivated { get; private set; }
 
@@ -286,54 +190,17 @@ namespace Aurora.Api.Services
             return 0;
         }
 
-        public void AddParser(string topic, object parser)
-        {
-            lock (StreamTables.Sync)
-            {
-                _Parsers[topic] = parser as IStreamParser;
-            }
-        }
+        public void AddParser(string topic, object parser) => _Routes.Add(topic, parser);
 
-        public bool Publish(object data, string topic)
-        {
-            IStreamParser parser;
-            List<(IStreamParser Parser, Action<string, string, string, object> Listener)> targets;
-            lock (StreamTables.Sync)
-            {
-                if (!IsActivated || topic == null || !_Parsers.TryGetValue(topic, out parser) || parser == null)
-                {
-                    return false;
-                }
-                targets = new List<(IStreamParser Parser, Action<string, string, string, object> Listener)>();
-                foreach (var sub in StreamTables.BroadcastSubs.Where(s => s.IsActivated))
-                {
-                    if (sub.TryGetHandler(topic, out var subParser, out var listener))
-                    {
-                        targets.Add((subParser, listener));
-                    }
-                }
-            }
-
-            string text = parser.ToText(data);
-            foreach (var target in targets)
-            {
-                try
-                {
-                    target.Listener(From, "", topic, target.Parser.FromText(text));
-                }
-                catch (Exception ex)
-                {
-                    StreamTables.Log.E($"{From}/{topic}: {ex.Message}", nameof(Publish));
-                }
-            }
-            return true;
-        }
+        public bool Publish(object data, string topic) =>
+            StreamTables.Publish(IsActivated, _Routes.For(topic), topic, data,
+                () => StreamTables.BroadcastSubs.Where(s => s.IsActivated).Select(s => s.Routes),
+                (listener, value) => listener("Broadcast", "", topic, value));
     }
 
     public class StreamBroadcastSub
     {
-        private readonly Dictionary<string, IStreamParser> _Parsers = new Dictionary<string, IStreamParser>();
-        private Action<string, string, string, object> _Listener;
+        internal readonly StreamRoutes<Action<string, string, string, object>> Routes = new StreamRoutes<Action<string, string, string, object>>();
 
         public bool IsActivated { get; private set; }
 
@@ -341,91 +208,40 @@ namespace Aurora.Api.Services
         {
             lock (StreamTables.Sync)
             {
-                if (!StreamTables.BroadcastSubs.Contains(this))
-                {
-                    StreamTables.BroadcastSubs.Add(this);
-                }
+                if (!StreamTables.BroadcastSubs.Contains(this)) StreamTables.BroadcastSubs.Add(this);
                 IsActivated = true;
                 return 0;
             }
         }
 
-        public void AddParser(string topic, object parser)
-        {
-            lock (StreamTables.Sync)
-            {
-                _Parsers[topic] = parser as IStreamParser;
-            }
-        }
+        public void AddParser(string topic, object parser) => Routes.Add(topic, parser);
 
-        public void SetListener(Action<string, string, string, object> listener)
-        {
-            lock (StreamTables.Sync)
-            {
-                _Listener = listener;
-            }
-        }
-
-        internal bool TryGetHandler(string topic, out IStreamParser parser, out Action<string, string, string, object> listener)
-        {
-            listener = _Listener;
-            return _Parsers.TryGetValue(topic, out parser) && parser != null && listener != null;
-        }
+        public void SetListener(Action<string, string, string, object> listener) => Routes.Listener = listener;
     }
 
     public class StreamNumberParser<T> : IStreamParser
     {
-        string IStreamParser.ToText(object value)
-        {
-            object number = Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
-            if (number is double || number is float)
-            {
-                return ((IFormattable)number).ToString("R", CultureInfo.InvariantCulture);
-            }
-            return Convert.ToString(number, CultureInfo.InvariantCulture);
-        }
+        string IStreamParser.ToText(object value) =>
+            Convert.ToDouble(value, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture);
 
-        object IStreamParser.FromText(string text)
-        {
-            if (typeof(T) == typeof(double) || typeof(T) == typeof(float))
-            {
-                double parsed = double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
-                return Convert.ChangeType(parsed, typeof(T), CultureInfo.InvariantCulture);
-            }
-            if (decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal exact))
-            {
-                return Convert.ChangeType(exact, typeof(T), CultureInfo.InvariantCulture);
-            }
-            return Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
-        }
+        object IStreamParser.FromText(string text) =>
+            Convert.ChangeType(double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture), typeof(T), CultureInfo.InvariantCulture);
     }
 
     public class StreamJsonParser<T> : IStreamParser
     {
-        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace };
+        static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace };
 
-        string IStreamParser.ToText(object value)
-        {
-            return JsonConvert.SerializeObject(value, Settings);
-        }
+        string IStreamParser.ToText(object value) => JsonConvert.SerializeObject(value, Settings);
 
-        object IStreamParser.FromText(string text)
-        {
-            return JsonConvert.DeserializeObject<T>(text, Settings);
-        }
+        object IStreamParser.FromText(string text) => JsonConvert.DeserializeObject<T>(text, Settings);
     }
 
     public class StreamStringParser : IStreamParser
     {
-        string IStreamParser.ToText(object value)
-        {
-            return value as string ?? Convert.ToString(value, CultureInfo.InvariantCulture);
-        }
+        string IStreamParser.ToText(object value) => Convert.ToString(value, CultureInfo.InvariantCulture);
 
-        object IStreamParser.FromText(string text)
-        {
-            return text;
-        }
+        object IStreamParser.FromText(string text) => text;
     }
 
     public class StreamServerConfig { }

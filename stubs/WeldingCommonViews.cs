@@ -78,131 +78,40 @@ namespace WeldingCommon.Views
         public UCModelEditor(UCModelEditorViewModel viewModel, Func<UCModelEditorViewModel, UserControl> createEquipmentSpecificEditor)
         {
             DataContext = viewModel;
-            Content = createEquipmentSpecificEditor?.Invoke(viewModel);
+            // The equipment-specific editor loads the model; a property grid shows it by category.
+            var panel = new StackPanel();
+            panel.Children.Add(createEquipmentSpecificEditor(viewModel));
+            panel.Children.Add(new System.Windows.Forms.Integration.WindowsFormsHost
+            {
+                Child = new System.Windows.Forms.PropertyGrid { SelectedObject = viewModel.Model, PropertySort = System.Windows.Forms.PropertySort.Categorized },
+            });
+            Content = panel;
         }
     }
 
-    public class UCRecipe : UserControl
-    {
-        private readonly bool _Flag;
+    public class UCRecipe : UserControl { public UCRecipe(bool flag) { } }
+    public class UCModel : UserControl { public UCModel(bool flag) { } }
+    public class UCScannerObjectTeaching : UserControl { public UCScannerObjectTeaching(IAuroraEnvironment aurora) { } }
 
-        public UCRecipe(bool flag)
-        {
-            _Flag = flag;
-        }
-    }
-
-    public class UCModel : UserControl
-    {
-        private readonly bool _Flag;
-
-        public UCModel(bool flag)
-        {
-            _Flag = flag;
-        }
-    }
-
-    public class UCScannerObjectTeaching : UserControl
-    {
-        private readonly IAuroraEnvironment _Aurora;
-
-        public UCScannerObjectTeaching(IAuroraEnvironment aurora)
-        {
-            _Aurora = aurora;
-        }
-    }
-
-    public class UCScannerCalibrationViewModel
-    {
-        private readonly IAuroraEnvironment _Aurora;
-
-        public UCScannerCalibrationViewModel(IAuroraEnvironment aurora)
-        {
-            _Aurora = aurora;
-        }
-    }
-
-    public class UCScannerCalibration : UserControl
-    {
-        public UCScannerCalibration(UCScannerCalibrationViewModel viewModel)
-        {
-            DataContext = viewModel;
-        }
-    }
-
-    public class UCCameraPixelResolutionViewModel
-    {
-        private readonly IAuroraEnvironment _Aurora;
-
-        public UCCameraPixelResolutionViewModel(IAuroraEnvironment aurora)
-        {
-            _Aurora = aurora;
-        }
-    }
-
-    public class UCCameraPixelResolution : UserControl
-    {
-        public UCCameraPixelResolution(UCCameraPixelResolutionViewModel viewModel)
-        {
-            DataContext = viewModel;
-        }
-    }
+    // Plain screens of the maker's library: a view shows its view model.
+    public class UCScannerCalibrationViewModel { public UCScannerCalibrationViewModel(IAuroraEnvironment aurora) { } }
+    public class UCScannerCalibration : UserControl { public UCScannerCalibration(UCScannerCalibrationViewModel viewModel) => DataContext = viewModel; }
+    public class UCCameraPixelResolutionViewModel { public UCCameraPixelResolutionViewModel(IAuroraEnvironment aurora) { } }
+    public class UCCameraPixelResolution : UserControl { public UCCameraPixelResolution(UCCameraPixelResolutionViewModel viewModel) => DataContext = viewModel; }
 }
 
 namespace WeldingCommon.Views.Manual
 {
-    public class UCManualScannerOperationViewModel
-    {
-        private readonly IAuroraEnvironment _Aurora;
-        private readonly string _ScannerId;
-
-        public UCManualScannerOperationViewModel(IAuroraEnvironment aurora, string scannerId)
-        {
-            _Aurora = aurora;
-            _ScannerId = scannerId;
-        }
-    }
-
-    public class UCManualScannerOperation : UserControl
-    {
-        public UCManualScannerOperation(UCManualScannerOperationViewModel viewModel)
-        {
-            DataContext = viewModel;
-        }
-    }
-
-    public class UCManualModelFinderViewModel
-    {
-        private readonly IAuroraEnvironment _Aurora;
-
-        public UCManualModelFinderViewModel(IAuroraEnvironment aurora)
-        {
-            _Aurora = aurora;
-        }
-    }
-
-    public class UCManualModelFinder : UserControl
-    {
-        public UCManualModelFinder(UCManualModelFinderViewModel viewModel)
-        {
-            DataContext = viewModel;
-        }
-    }
+    public class UCManualScannerOperationViewModel { public UCManualScannerOperationViewModel(IAuroraEnvironment aurora, string scannerId) { } }
+    public class UCManualScannerOperation : UserControl { public UCManualScannerOperation(UCManualScannerOperationViewModel viewModel) => DataContext = viewModel; }
+    public class UCManualModelFinderViewModel { public UCManualModelFinderViewModel(IAuroraEnvironment aurora) { } }
+    public class UCManualModelFinder : UserControl { public UCManualModelFinder(UCManualModelFinderViewModel viewModel) => DataContext = viewModel; }
 }
 
 namespace WeldingCommon.Views.Recipes.History
 {
     public class UCRecipeChangeHistory : UserControl { }
-
-    public class UCRecipeChangeHistoryViewModel
-    {
-        private readonly IAuroraEnvironment _Aurora;
-
-        public UCRecipeChangeHistoryViewModel(IAuroraEnvironment aurora)
-        {
-            _Aurora = aurora;
-        }
-    }
+    public class UCRecipeChangeHistoryViewModel { public UCRecipeChangeHistoryViewModel(IAuroraEnvironment aurora) { } }
 }
 
 namespace WeldingCommon.Popup
