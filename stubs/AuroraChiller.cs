@@ -3,11 +3,8 @@ namespace AuroraChiller
 {
     public class SmcChiller : Aurora.Api.IDevice
     {
-        private readonly string _DeviceId;
-
         public SmcChiller(string deviceId, bool isSimul)
         {
-            _DeviceId = deviceId;
             IsSimul = isSimul;
         }
 

@@ -4,13 +4,11 @@ namespace AuroraIO
     public class IODevice : Aurora.Api.IDevice
     {
         private readonly Aurora.Api.IAuroraEnvironment _AuroraEnv;
-        private readonly string _DeviceId;
         private readonly bool _IsSimul;
 
         public IODevice(Aurora.Api.IAuroraEnvironment auroraEnv, string deviceId, bool isSimul)
         {
             _AuroraEnv = auroraEnv;
-            _DeviceId = deviceId;
             _IsSimul = isSimul;
         }
 
@@ -85,13 +83,8 @@ namespace AuroraIO.View
 {
     public class UCIOInterfaceView : System.Windows.Controls.UserControl
     {
-        private readonly Aurora.Api.IAuroraEnvironment _Aurora;
-        private readonly string _DeviceId;
-
         public UCIOInterfaceView(Aurora.Api.IAuroraEnvironment aurora, string deviceId)
         {
-            _Aurora = aurora;
-            _DeviceId = deviceId;
         }
     }
 }

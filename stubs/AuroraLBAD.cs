@@ -5,11 +5,8 @@ namespace AuroraLBAD
 {
     public class LBAD : Aurora.Api.IDevice
     {
-        private readonly string _DeviceId;
-
         public LBAD(string deviceId, bool isSimul)
         {
-            _DeviceId = deviceId;
             IsSimul = isSimul;
         }
 

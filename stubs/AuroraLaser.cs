@@ -9,13 +9,11 @@ namespace AuroraLaser
 
     public class Laser : Aurora.Api.IDevice
     {
-        private readonly string _DeviceId;
         private readonly AuroraLaser.Trumpf.LaserTruFiber _Core;
         private volatile bool _EmissionReady;
 
         public Laser(string deviceId, bool isSimul)
         {
-            _DeviceId = deviceId;
             IsSimul = isSimul;
             Config = new LaserConfig();
             _Core = new AuroraLaser.Trumpf.LaserTruFiber(this);
@@ -74,13 +72,8 @@ namespace AuroraLaser
 
     public class UCLaserDeviceViewModel
     {
-        private readonly Aurora.Api.IAuroraEnvironment _Aurora;
-        private readonly string _DeviceId;
-
         public UCLaserDeviceViewModel(Aurora.Api.IAuroraEnvironment aurora, string deviceId)
         {
-            _Aurora = aurora;
-            _DeviceId = deviceId;
         }
     }
 }

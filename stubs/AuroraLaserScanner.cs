@@ -13,7 +13,6 @@ namespace AuroraLaserScanner
         private const int ListCapacity = 8192;
 
         private readonly object _Sync = new object();
-        private readonly string _DeviceId;
         private readonly Dictionary<int, int> _DAValues = new Dictionary<int, int>();
         private readonly Dictionary<eListNo, List<(double X, double Y)>> _Lists = new Dictionary<eListNo, List<(double X, double Y)>>();
         private readonly List<(double X, double Y)> _RecordBuffer = new List<(double X, double Y)>();
@@ -24,7 +23,6 @@ namespace AuroraLaserScanner
 
         public Scanner(string deviceId, bool isSimul)
         {
-            _DeviceId = deviceId;
             IsSimul = isSimul;
             Config = new ScannerConfig();
             foreach (eListNo listNo in Enum.GetValues(typeof(eListNo)))

@@ -3,11 +3,8 @@ namespace AuroraOCT
 {
     public class OCT : Aurora.Api.IDevice
     {
-        private readonly string _DeviceId;
-
         public OCT(string deviceId, bool isSimul)
         {
-            _DeviceId = deviceId;
             IsSimul = isSimul;
         }
 

@@ -51,12 +51,7 @@ namespace WeldingCommon.Views
 
     public class UCModelEditorViewModel : INotifyPropertyChanged
     {
-        private readonly IAuroraEnvironment _Aurora;
-
-        public UCModelEditorViewModel(IAuroraEnvironment aurora)
-        {
-            _Aurora = aurora;
-        }
+        public UCModelEditorViewModel(IAuroraEnvironment aurora) { }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
