@@ -52,6 +52,7 @@ namespace IxdaTec.Views
         private void uc_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             bool newValue = (bool)e.NewValue;
+            _ViewModel.CMD_VisibleChanged.Execute(newValue);
             // 화면에 나타났을 때
             if (newValue)
             {
