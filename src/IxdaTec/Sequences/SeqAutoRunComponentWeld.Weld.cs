@@ -19,6 +19,7 @@ namespace IxdaTec.Sequences
         private double _CellOffsetX = 0;
         private double _CellOffsetY = 0;
         private eListNo _WeldingScannerListNo = eListNo.List1;
+        private int _LaserEmissionGateDelayMs = 15;
 
         private SequenceActionResult SetMilModelFinder_SeqParams(SequenceContext context, string id, SequenceActionResult param)
         {
@@ -105,6 +106,7 @@ namespace IxdaTec.Sequences
             SetWorkingPosition(eWorkingPosition.ProcessWeld);
             _IO._iOUnit.WriteDoBit((int)PAIX_PrismaticScanner.ePrismaticDOAddress.CoreLaser_Control, true);
             _IO._iOUnit.WriteDoBit((int)PAIX_PrismaticScanner.ePrismaticDOAddress.RingLaser_Control, true);
+            Thread.Sleep(_LaserEmissionGateDelayMs);
 
             _WeldStartTime = DateTime.Now;
             GetProcessingWeldingData().WeldingStartTime = _WeldStartTime;
