@@ -1,4 +1,4 @@
-// Plain stand-in for the device library AuroraChiller: reports connected once activated, no fault.
+// Plain stand-in for the device library AuroraChiller: reports the connection and running state it keeps.
 namespace AuroraChiller
 {
     public class SmcChiller : Aurora.Api.IDevice
@@ -12,14 +12,18 @@ namespace AuroraChiller
 
         public bool IsActivated { get; set; }
 
+        public bool Connected { get; set; } = true;
+
         public bool GetConnected()
         {
-            return IsActivated;
+            return Connected;
         }
+
+        public bool ChillerRunningFlag { get; set; }
 
         public bool GetChillerRunningFlag()
         {
-            return false;
+            return ChillerRunningFlag;
         }
     }
 }

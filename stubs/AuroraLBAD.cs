@@ -1,4 +1,4 @@
-// Plain stand-in for the device library AuroraLBAD (+ .Services): reports connected and ready once activated, no fault.
+// Plain stand-in for the device library AuroraLBAD (+ .Services): reports ready once activated, and the connection state it keeps.
 using System.Collections.Generic;
 
 namespace AuroraLBAD
@@ -19,9 +19,11 @@ namespace AuroraLBAD
             return IsActivated;
         }
 
+        public bool Connected { get; set; } = true;
+
         public bool GetConnected()
         {
-            return IsActivated;
+            return Connected;
         }
     }
 

@@ -30,9 +30,11 @@ namespace AuroraLaser
             return IsActivated && _EmissionReady;
         }
 
+        public bool Connected { get; set; } = true;
+
         public bool GetConnected()
         {
-            return IsActivated;
+            return Connected;
         }
 
         public void LaserOn()
@@ -156,39 +158,48 @@ namespace AuroraLaser.Trumpf
             }
         }
 
+        // The laser control's state and last message, as it reports them.
+        public bool EStopOpen { get; set; }
+        public bool FaultLaser { get; set; }
+        public bool Monitoring { get; set; }
+        public int LastMessageCompID { get; set; }
+        public int LastMessageCompNum { get; set; }
+        public int LastMessageMsgCode { get; set; }
+        public string LastMessageShortText { get; set; } = "";
+
         public bool GetEStopOpen()
         {
-            return false;
+            return EStopOpen;
         }
 
         public bool GetFaultLaser()
         {
-            return false;
+            return FaultLaser;
         }
 
         public bool GetMonitoring()
         {
-            return false;
+            return Monitoring;
         }
 
         public int GetLastMessageCompID()
         {
-            return 0;
+            return LastMessageCompID;
         }
 
         public int GetLastMessageCompNum()
         {
-            return 0;
+            return LastMessageCompNum;
         }
 
         public int GetLastMessageMsgCode()
         {
-            return 0;
+            return LastMessageMsgCode;
         }
 
         public string GetLastMessageShortText()
         {
-            return "";
+            return LastMessageShortText;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Plain stand-in for the device library AuroraOCT: reports connected once activated, no fault.
+// Plain stand-in for the device library AuroraOCT: reports the connection state it keeps.
 namespace AuroraOCT
 {
     public class OCT : Aurora.Api.IDevice
@@ -12,9 +12,11 @@ namespace AuroraOCT
 
         public bool IsActivated { get; set; }
 
+        public bool Connected { get; set; } = true;
+
         public bool GetConnected()
         {
-            return IsActivated;
+            return Connected;
         }
     }
 }

@@ -75,6 +75,35 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
         }
 
         [Fact]
+        public void AlarmMonitorRaisesTheLaserConnectionAndFaultAlarms()
+        {
+            var laser = Host.Device<Laser>("Laser");
+            var core = (AuroraLaser.Trumpf.LaserTruFiber)laser.getCore();
+            Host.PlcBit(eBitInput.PLC_LIVE_STATUS, true);
+            Host.Env.SequenceEntry["SeqAlarmMonitor"].Start();
+            try
+            {
+                laser.Connected = false;
+                Assert.True(Host.WaitUntil(() => Host.AlarmIsSet(210202)));
+                Assert.False(Host.AlarmIsSet(210207));
+
+                core.LastMessageCompID = 0x1A;
+                core.LastMessageCompNum = 2;
+                core.LastMessageMsgCode = 0x3F;
+                core.LastMessageShortText = "Fiber temperature";
+                core.FaultLaser = true;
+                Assert.True(Host.WaitUntil(() => Host.AlarmIsSet(210207)));
+                Assert.Equal("1A02 3F Fiber temperature", Host.Env.AlarmService.GetAlarmDescription(210207).Text);
+            }
+            finally
+            {
+                Host.StopAndWait("SeqAlarmMonitor");
+                laser.Connected = true;
+                core.FaultLaser = false;
+            }
+        }
+
+        [Fact]
         public void AlarmMonitorRaisesTheLiveAlarmAfterTwoSecondsWithoutLiveBit()
         {
             Host.Env.SequenceEntry["SeqAlarmMonitor"].Start();
