@@ -3,13 +3,8 @@ namespace AuroraIO
 {
     public class IODevice : Aurora.Api.IDevice
     {
-        private readonly Aurora.Api.IAuroraEnvironment _AuroraEnv;
-        private readonly bool _IsSimul;
-
         public IODevice(Aurora.Api.IAuroraEnvironment auroraEnv, string deviceId, bool isSimul)
         {
-            _AuroraEnv = auroraEnv;
-            _IsSimul = isSimul;
         }
 
         public bool IsActivated { get; set; }

@@ -84,19 +84,11 @@ namespace AuroraPLC
 
     public static class PLCStatic
     {
-        public class MemoryViewModel
-        {
-            public IAuroraEnvironment Aurora;
-            public string DeviceId;
-            public ePLCNetType NetType;
-            public bool IsBit;
-        }
+        public class MemoryViewModel { }
 
-        public static object GetInstanceBitVM(IAuroraEnvironment aurora, string deviceId, ePLCNetType netType) =>
-            new MemoryViewModel { Aurora = aurora, DeviceId = deviceId, NetType = netType, IsBit = true };
+        public static object GetInstanceBitVM(IAuroraEnvironment aurora, string deviceId, ePLCNetType netType) => new MemoryViewModel();
 
-        public static object GetInstanceWordVM(IAuroraEnvironment aurora, string deviceId, ePLCNetType netType) =>
-            new MemoryViewModel { Aurora = aurora, DeviceId = deviceId, NetType = netType, IsBit = false };
+        public static object GetInstanceWordVM(IAuroraEnvironment aurora, string deviceId, ePLCNetType netType) => new MemoryViewModel();
     }
 }
 
@@ -106,13 +98,8 @@ namespace AuroraPLC.Views
 
     public class UCPLCDeviceViewModel
     {
-        public readonly IAuroraEnvironment Aurora;
-        public readonly PLCBase Device;
-
         public UCPLCDeviceViewModel(IAuroraEnvironment aurora, PLCBase device)
         {
-            Aurora = aurora;
-            Device = device;
         }
     }
 

@@ -90,83 +90,8 @@ namespace CoreUnit.Control.UserControl.Canvas
     {
         public DataModel Model;
 
-        internal bool HasExtents;
-        internal double MinX;
-        internal double MinY;
-        internal double MaxX;
-        internal double MaxY;
-
         public void CommandScaleToFit()
         {
-            double minX = double.MaxValue;
-            double minY = double.MaxValue;
-            double maxX = double.MinValue;
-            double maxY = double.MinValue;
-            bool any = false;
-
-            void Include(double x, double y)
-            {
-                minX = Math.Min(minX, x);
-                minY = Math.Min(minY, y);
-                maxX = Math.Max(maxX, x);
-                maxY = Math.Max(maxY, y);
-                any = true;
-            }
-
-            void Visit(IEnumerable<IDrawObject> objects)
-            {
-                if (objects == null)
-                {
-                    return;
-                }
-
-                foreach (IDrawObject obj in objects)
-                {
-                    if (obj is Group group)
-                    {
-                        Visit(group.SubObjects);
-                    }
-                    else if (obj is Line line)
-                    {
-                        Include(line.P1.X, line.P1.Y);
-                        Include(line.P2.X, line.P2.Y);
-                    }
-                    else if (obj is Arc arc)
-                    {
-                        double r = Math.Abs(arc.Radius);
-                        Include(arc.Center.X - r, arc.Center.Y - r);
-                        Include(arc.Center.X + r, arc.Center.Y + r);
-                    }
-                    else if (obj is Dot dot)
-                    {
-                        Include(dot.P1.X, dot.P1.Y);
-                    }
-                    else if (obj is Spline spline && spline.Points != null)
-                    {
-                        foreach (UnitPoint p in spline.Points)
-                        {
-                            Include(p.X, p.Y);
-                        }
-                    }
-                }
-            }
-
-            if (Model != null && Model.Layers != null)
-            {
-                foreach (ICanvasLayer layer in Model.Layers)
-                {
-                    if (layer != null)
-                    {
-                        Visit(layer.Objects);
-                    }
-                }
-            }
-
-            HasExtents = any;
-            MinX = any ? minX : 0;
-            MinY = any ? minY : 0;
-            MaxX = any ? maxX : 0;
-            MaxY = any ? maxY : 0;
         }
     }
 }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Threading;
 
 namespace Matrox.MatroxImagingLibrary
@@ -65,7 +64,6 @@ namespace MilCommon
         private static readonly object _Lock = new object();
         private static readonly Dictionary<long, (int Width, int Height)> _Images = new Dictionary<long, (int Width, int Height)>();
         private static long _LastId;
-        private static uint[] _CrcTable;
 
         internal static MIL_ID AllocImage(int width, int height)
         {
@@ -156,115 +154,10 @@ namespace MilCommon
                 Directory.CreateDirectory(folder);
             }
 
-            using (MemoryStream png = new MemoryStream())
+            using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(width, height))
             {
-                png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
-
-                byte[] header = new byte[13];
-                WriteBigEndian(header, 0, (uint)width);
-                WriteBigEndian(header, 4, (uint)height);
-                header[8] = 8;
-                header[9] = 0;
-                header[10] = 0;
-                header[11] = 0;
-                header[12] = 0;
-                WriteChunk(png, "IHDR", header);
-
-                WriteChunk(png, "IDAT", CompressRows(width, height, 128));
-                WriteChunk(png, "IEND", new byte[0]);
-
-                File.WriteAllBytes(path, png.ToArray());
+                bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             }
-        }
-
-        private static byte[] CompressRows(int width, int height, byte grey)
-        {
-            byte[] row = new byte[width + 1];
-            row[0] = 0;
-            for (int i = 1; i < row.Length; i++)
-            {
-                row[i] = grey;
-            }
-
-            uint a = 1;
-            uint b = 0;
-            using (MemoryStream zlib = new MemoryStream())
-            {
-                zlib.WriteByte(0x78);
-                zlib.WriteByte(0x9C);
-                using (DeflateStream deflate = new DeflateStream(zlib, CompressionLevel.Optimal, true))
-                {
-                    for (int y = 0; y < height; y++)
-                    {
-                        deflate.Write(row, 0, row.Length);
-                        for (int i = 0; i < row.Length; i++)
-                        {
-                            a = (a + row[i]) % 65521;
-                            b = (b + a) % 65521;
-                        }
-                    }
-                }
-
-                byte[] adler = new byte[4];
-                WriteBigEndian(adler, 0, (b << 16) | a);
-                zlib.Write(adler, 0, 4);
-                return zlib.ToArray();
-            }
-        }
-
-        private static void WriteChunk(Stream stream, string type, byte[] data)
-        {
-            byte[] length = new byte[4];
-            WriteBigEndian(length, 0, (uint)data.Length);
-            stream.Write(length, 0, 4);
-
-            byte[] typeBytes = System.Text.Encoding.ASCII.GetBytes(type);
-            stream.Write(typeBytes, 0, 4);
-            stream.Write(data, 0, data.Length);
-
-            uint crc = 0xFFFFFFFF;
-            crc = UpdateCrc(crc, typeBytes);
-            crc = UpdateCrc(crc, data);
-            byte[] crcBytes = new byte[4];
-            WriteBigEndian(crcBytes, 0, crc ^ 0xFFFFFFFF);
-            stream.Write(crcBytes, 0, 4);
-        }
-
-        private static uint UpdateCrc(uint crc, byte[] data)
-        {
-            uint[] table = GetCrcTable();
-            for (int i = 0; i < data.Length; i++)
-            {
-                crc = table[(crc ^ data[i]) & 0xFF] ^ (crc >> 8);
-            }
-            return crc;
-        }
-
-        private static uint[] GetCrcTable()
-        {
-            if (_CrcTable == null)
-            {
-                uint[] table = new uint[256];
-                for (uint n = 0; n < 256; n++)
-                {
-                    uint c = n;
-                    for (int k = 0; k < 8; k++)
-                    {
-                        c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
-                    }
-                    table[n] = c;
-                }
-                _CrcTable = table;
-            }
-            return _CrcTable;
-        }
-
-        private static void WriteBigEndian(byte[] buffer, int offset, uint value)
-        {
-            buffer[offset] = (byte)(value >> 24);
-            buffer[offset + 1] = (byte)(value >> 16);
-            buffer[offset + 2] = (byte)(value >> 8);
-            buffer[offset + 3] = (byte)value;
         }
     }
 
@@ -275,52 +168,27 @@ namespace MilCommon
     internal class MilCameraDisplay : IMilCameraDisplay
     {
         internal readonly object SyncRoot = new object();
-        internal readonly List<object> MeasureGraphics = new List<object>();
-        internal readonly List<object> TrainGraphics = new List<object>();
-        internal readonly List<object> FindGraphics = new List<object>();
-        internal MIL_ID LastImage = MIL.M_NULL;
         internal int LastImageWidth;
         internal int LastImageHeight;
 
         public void ClearMeasureGraphics()
         {
-            lock (SyncRoot)
-            {
-                MeasureGraphics.Clear();
-            }
         }
 
         public void ClearTrainGraphics()
         {
-            lock (SyncRoot)
-            {
-                TrainGraphics.Clear();
-            }
         }
 
         public void ClearFindGraphics()
         {
-            lock (SyncRoot)
-            {
-                FindGraphics.Clear();
-            }
         }
 
-        internal void SetLastImage(MIL_ID image, int width, int height)
+        internal void SetLastImage(int width, int height)
         {
             lock (SyncRoot)
             {
-                LastImage = image;
                 LastImageWidth = width;
                 LastImageHeight = height;
-            }
-        }
-
-        internal void AddFindGraphic(object graphic)
-        {
-            lock (SyncRoot)
-            {
-                FindGraphics.Add(graphic);
             }
         }
     }
@@ -490,12 +358,6 @@ namespace VisionCommon
 
         public void Draw(PatternInfo pattern, PatternResult result, ICameraDisplay display)
         {
-            MilCameraDisplay milDisplay = display as MilCameraDisplay;
-            if (milDisplay == null || result == null || result.Status != eFoundStatus.Found)
-            {
-                return;
-            }
-            milDisplay.AddFindGraphic(result);
         }
     }
 
@@ -530,11 +392,8 @@ namespace VisionCommon
 
         internal FovInfo Fov { get; }
 
-        internal bool IsLive { get; set; }
-
         public void StopLive()
         {
-            IsLive = false;
         }
 
         public void GrabSync(ICameraDisplay display, ref object image)
@@ -547,7 +406,7 @@ namespace VisionCommon
             MilCameraDisplay milDisplay = display as MilCameraDisplay;
             if (milDisplay != null)
             {
-                milDisplay.SetLastImage(grabbed, width, height);
+                milDisplay.SetLastImage(width, height);
             }
         }
     }
@@ -581,18 +440,10 @@ namespace VisionUI.Camera
 
         public void StartLiveAll(eDisplayType displayType)
         {
-            foreach (FovInfo fov in VisionRecipeManager.GetFovInfos())
-            {
-                CameraAgentManager.GetCameraAgent(fov).IsLive = true;
-            }
         }
 
         public void StopLiveAll()
         {
-            foreach (FovInfo fov in VisionRecipeManager.GetFovInfos())
-            {
-                CameraAgentManager.GetCameraAgent(fov).StopLive();
-            }
         }
     }
 }

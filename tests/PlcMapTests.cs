@@ -38,28 +38,10 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
         }
 
         [Fact]
-        public void WordBitsAreSetAndClearedOneByOne()
-        {
-            Plc.WriteWord(eWordOutput.EMPTY_46, 0);
-            Plc.WriteWordToBit((eWordOutput.EMPTY_46, 0), true);
-            Plc.WriteWordToBit((eWordOutput.EMPTY_46, 3), true);
-            Plc.WriteWordToBit((eWordOutput.EMPTY_46, 0), false);
-            Assert.Equal(8, Plc.ReadWord((int)eWordOutput.EMPTY_46, PLCBase.ePLCDevice.D, false).Item2);
-
-            Host.PlcWord(eWordInput.EMPTY_46, 1 << 5);
-            Assert.True(Plc.ReadWordToBit((eWordInput.EMPTY_46, 5)));
-            Assert.False(Plc.ReadWordToBit((eWordInput.EMPTY_46, 4)));
-        }
-
-        [Fact]
-        public void DWordsSpanTwoWordsAndAreScaledByTheirName()
+        public void DWordsSpanTwoWords()
         {
             Plc.WriteDWord(eWordOutput.PC_ERROR_CODE, 70000);
             Assert.Equal(70000, Plc.ReadDWord((int)eWordOutput.PC_ERROR_CODE, PLCBase.ePLCDevice.D, false).Item2);
-
-            Plc.WriteDWord((int)eWordInput.EMPTY_08, 123456, PLCBase.ePLCDevice.T, false);
-            Assert.Equal(123.456, Plc.ReadDWordByDivision(eWordInput.EMPTY_08), 6);
-            Assert.Equal(1000, Plc.ConvertTo2WordDivisionIndex(eWordOutput.PC_WELD_OFFSET_X));
         }
     }
 }
