@@ -264,12 +264,12 @@ namespace Aurora
         }
     }
 
-    class ViewManager : IViewManager
+    public class ViewManager : IViewManager
     {
-        readonly List<object> _Menus = new List<object>(); // of MainMenu, a WPF type that must not load off Windows
+        public List<object> Menus { get; } = new List<object>(); // of MainMenu, a WPF type that must not load off Windows
         readonly Logger Log = new Logger("ViewManager");
 
-        public void RegisterMainMenu(Aurora.View.MainMenu menu) => _Menus.Add(menu);
+        public void RegisterMainMenu(Aurora.View.MainMenu menu) => Menus.Add(menu);
         public void ChangeMenu(string mainMenu, string subMenu) => Log.I($"Menu {mainMenu}/{subMenu}", nameof(ChangeMenu));
         public void MainMenuEnable(bool enable, string mainMenu) => Log.I($"Menu {mainMenu} enabled: {enable}", nameof(MainMenuEnable));
         public void MainMenuAllEnable(bool enable) => Log.I($"All menus enabled: {enable}", nameof(MainMenuAllEnable));
