@@ -1,6 +1,7 @@
 using System.Threading;
 using AuroraLaser;
 using AuroraLBAD;
+using IxdaTec.Device.IO;
 using WeldingCommon;
 using WeldingCommon.Alarm;
 using WeldingCommon.Settings;
@@ -114,6 +115,35 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
                 Assert.True(Host.WaitUntil(() => Host.AlarmIsSet(210002), 3000));
             }
             finally { Host.StopAndWait("SeqAlarmMonitor"); }
+        }
+
+        [Fact]
+        public void AlarmMonitorReadsTheLeakSensorOnlyFromAnActivatedIOBoard()
+        {
+            var setting = Host.Setting<SequenceSetting>("Sequence");
+            var io = Host.Device<PAIX_PrismaticScanner>("IO_Board");
+            Host.PlcBit(eBitInput.PLC_LIVE_STATUS, true);
+            setting.LeakSensorActivatedWithIO = true;
+            io._iOUnit.DI[30] = true;
+            try
+            {
+                io.IsActivated = false;
+                Host.Env.SequenceEntry["SeqAlarmMonitor"].Start();
+                Thread.Sleep(300);
+                Host.StopAndWait("SeqAlarmMonitor");
+                Assert.False(Host.AlarmIsSet(210603));
+
+                io.IsActivated = true;
+                Host.Env.SequenceEntry["SeqAlarmMonitor"].Start();
+                Assert.True(Host.WaitUntil(() => Host.AlarmIsSet(210603)));
+                Host.StopAndWait("SeqAlarmMonitor");
+            }
+            finally
+            {
+                setting.LeakSensorActivatedWithIO = false;
+                io._iOUnit.DI[30] = false;
+                io.IsActivated = true;
+            }
         }
 
         [Fact]

@@ -444,7 +444,7 @@ namespace WeldingCommon.Sequences
         #region Private 함수
         private static bool CheckDeviceIO()
         {
-            return false;
+            return _IO != null && _IO.IsActivated;
         }
         #endregion
 
