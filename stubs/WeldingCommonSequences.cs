@@ -109,7 +109,7 @@ namespace WeldingCommon.Sequences
             {
                 var plc = context.GetPLC();
                 var data = Status.GetProcessingWeldingData();
-                data.CellId = plc.ReadText(PLCController.eCommonWordInput.CellId, 5);
+                data.CellId = plc.ReadText(PLCController.eCommonWordInput.CellId, 10);
                 data.LotId = plc.ReadText(PLCController.eCommonWordInput.LotId, 8);
                 return SequenceAction.Ok(new SeqReceiveCellInfo_OutParam { Success = true });
             });

@@ -35,6 +35,7 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
         {
             if (Host.Env.SequenceEntry["SeqAutoRun"].RunState == Aurora.Api.SequenceRunState.Running) Host.StopAndWait("SeqAutoRun");
             _Setting.UseImageAcquire = _Setting.UseCellOffset = _Setting.UseCellReport = false;
+            _Setting.FirstLimitScore = 50;
         }
 
         static Task<Aurora.Api.SequenceActionResult> Start()
@@ -76,10 +77,14 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
             Assert.Equal(new[] { (1.0, 2.0) }, Host.Device<AuroraLaserScanner.Scanner>("Scanner").ExecutedLists.Last());
         }
 
-        [Fact]
-        public void CycleWithVisionSavesTheRawAndResultImages()
+        // A match that scores no higher than the limit is a vision NG.
+        [Theory]
+        [InlineData(50, "OK")]
+        [InlineData(100, "NG")]
+        public void CycleWithVisionSavesTheRawAndResultImages(double limitScore, string check)
         {
             _Setting.UseImageAcquire = _Setting.UseCellOffset = true;
+            _Setting.FirstLimitScore = limitScore;
             _Setting.VisionFolderName = Host.TempFolder("vision");
             var total = _System.TotalProductCount;
             Start();
@@ -87,9 +92,9 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
 
             Assert.True(Host.WaitUntil(() => _System.TotalProductCount == total + 1));
             Func<string, string[]> images = kind => Directory.GetFiles(_Setting.VisionFolderName, "*.png", SearchOption.AllDirectories)
-                .Where(path => path.Contains(Path.Combine(kind, "Page1", "OK"))).ToArray();
+                .Where(path => path.Contains(Path.Combine(kind, "Page1", check))).ToArray();
             Assert.True(Host.WaitUntil(() => images("Raw").Length == 1 && images("Result").Length == 1));
-            Assert.False(Status.GetProcessingWeldingData().IsVisionNG);
+            Assert.Equal(check == "NG", Status.GetProcessingWeldingData().IsVisionNG);
         }
 
         [Fact]

@@ -136,6 +136,18 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
         }
 
         [Fact]
+        public void StoppingTheTeachingRunSwitchesTheBlowOff()
+        {
+            var io = Host.Device<PAIX_PrismaticScanner>("IO_Board");
+            var param = new SeqTeachingRun_InitParam { IsUseExternalObjects = true, ExternalObjects = new List<IDrawObject> { At(1, 1, 1) }, UseBlow = true, IntervalTimeBlowOn = 300 };
+            Host.Env.SequenceEntry["SeqComponentTeachingRun"].Start(param);
+            Assert.True(Host.WaitUntil(() => io._iOUnit.DO[(int)PAIXIO.ePDOAddress.PDO_BLOW_SUPPLY]));
+            Host.StopAndWait("SeqComponentTeachingRun");
+
+            Assert.False(io._iOUnit.DO[(int)PAIXIO.ePDOAddress.PDO_BLOW_SUPPLY]);
+        }
+
+        [Fact]
         public void TeachingRunRefusesWhileAHeavyAlarmIsSet()
         {
             AlarmManager.Alarm(210005, true);

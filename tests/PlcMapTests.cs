@@ -21,10 +21,11 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
         [Fact]
         public void CellAndLotIdDecodeThePlcWords()
         {
-            PlcText(eWordInput.PLC_CELL_ID_01, "CELL0001");
+            PlcText(eWordInput.PLC_CELL_ID_01, "CELL0001-2026-12-A09");
             PlcText(eWordInput.PLC_LOT_ID_01, "LOT-2026-12");
-            Assert.Equal("CELL0001", Plc.CellId());
+            Assert.Equal("CELL0001-2026-12-A09", Plc.CellId());
             Assert.Equal("LOT-2026-12", Plc.LotId());
+            PlcText(eWordInput.PLC_CELL_ID_01, new string('\0', 20));
         }
     
         [Fact]
@@ -38,10 +39,15 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
         }
 
         [Fact]
-        public void DWordsSpanTwoWords()
+        public void DWordsAndWordRangesSpanEveryWord()
         {
             Plc.WriteDWord(eWordOutput.PC_ERROR_CODE, 70000);
             Assert.Equal(70000, Plc.ReadDWord((int)eWordOutput.PC_ERROR_CODE, PLCBase.ePLCDevice.D, false).Item2);
+            Host.PlcWord(eWordInput.EMPTY_38, 70000 & 0xFFFF);
+            Host.PlcWord(eWordInput.EMPTY_39, 1);
+            Assert.Equal(70.0, Plc.ReadDWordByDivision(eWordInput.EMPTY_38));
+            Plc.WriteWords(eWordOutput.PC_CELL_ID_01, eWordOutput.PC_CELL_ID_10, new short[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 });
+            Assert.Equal(10, Plc.ReadWord((int)eWordOutput.PC_CELL_ID_10, PLCBase.ePLCDevice.D, false).Item2);
         }
     }
 }

@@ -264,7 +264,7 @@ namespace IxdaTec.Device
         {
 
             var stringSb = new StringBuilder();
-            var words = ReadWords(eWordInput.PLC_CELL_ID_01, eWordInput.PLC_CELL_ID_05);
+            var words = ReadWords(eWordInput.PLC_CELL_ID_01, eWordInput.PLC_CELL_ID_10);
             if (words.Item2 is null) return string.Empty;
             foreach (var w in words.Item2) stringSb.Append(Conv_ReadData(ValueType.UINT16, w));
             return stringSb.ToString();
@@ -308,7 +308,7 @@ namespace IxdaTec.Device
             => base.ReadWordBlock((int)startAddress, ((int)endAddress - (int)startAddress) + 1, ePLCDevice.D);
 
         public new int WriteWords(eWordOutput startAddress, eWordOutput endAddress, short[] data, ePLCDevice device = ePLCDevice.D, bool isOutput = true)
-            => base.WriteWordBlock((int)startAddress, ((int)endAddress - (int)startAddress), data, ePLCDevice.D, isOutput);
+            => base.WriteWordBlock((int)startAddress, ((int)endAddress - (int)startAddress) + 1, data, ePLCDevice.D, isOutput);
         public int WriteWordToBit((eWordOutput addr, int bitIndex) address, bool on)
         {
             var word = ReadWord((int)address.addr, ePLCDevice.D, false).Item2;
@@ -324,7 +324,7 @@ namespace IxdaTec.Device
         }
         public double ReadDWordByDivision(eWordInput input)
         {
-            var value = ReadDWord((int)input, ePLCDevice.T);
+            var value = ReadDWord((int)input, ePLCDevice.D);
 
             var divisionFactor = ConvertTo2WordDivisionIndex(input);
             return (double)value.Item2 / divisionFactor;

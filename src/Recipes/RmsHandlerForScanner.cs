@@ -133,9 +133,9 @@ namespace IxdaTec.Recipes
                     RecipeHelper.SaveRecipe(recipe.Name, true);
                 });
                 var activeParm1 =    RecipeHelper.getRecipeInfo(recipe.Name);
-                var scanparm1Compare = new ObservableCollection<PropertyDiff>();
                 for (var i = 0; i < 3; i++)
                 {
+                    var scanparm1Compare = new ObservableCollection<PropertyDiff>();
                     CompareHelper.Fill(
                         activeParm.ReadOnlyScanParams[i],
                         activeParm1.ReadOnlyScanParams[i],

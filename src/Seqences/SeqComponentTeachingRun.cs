@@ -639,6 +639,7 @@ namespace IxdaTec.Sequences
             _Scanner.StopExecution();
             _Scanner.WriteDA(1, 0, eFunctionType.Wobbel);
             _Scanner.WriteDA(2, 0, eFunctionType.Wobbel);
+            if (_InitParam.UseBlow) _IO._iOUnit.WriteDoBit((int)(PAIXIO.ePDOAddress.PDO_BLOW_SUPPLY), false);
 
             ForceLaserReady();
             Thread.Sleep(timeoutSeconds);
@@ -655,6 +656,7 @@ namespace IxdaTec.Sequences
             _Scanner.StopExecution();
             _Scanner.WriteDA(1, 0, eFunctionType.Wobbel);
             _Scanner.WriteDA(2, 0, eFunctionType.Wobbel);
+            if (_InitParam.UseBlow) _IO._iOUnit.WriteDoBit((int)(PAIXIO.ePDOAddress.PDO_BLOW_SUPPLY), false);
 
             ForceLaserReady();
             Thread.Sleep(timeoutSeconds);

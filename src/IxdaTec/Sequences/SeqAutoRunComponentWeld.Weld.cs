@@ -111,7 +111,7 @@ namespace IxdaTec.Sequences
             _WeldStartTime = DateTime.Now;
             GetProcessingWeldingData().WeldingStartTime = _WeldStartTime;
             _Scanner.ExecuteList(_WeldingScannerListNo);
-            _Scanner.WaitForListTaskCompleted(1000);
+            _Scanner.WaitForListTaskCompleted();
 
             _IO._iOUnit.WriteDoBit((int)PAIX_PrismaticScanner.ePrismaticDOAddress.CoreLaser_Control, false);
             _IO._iOUnit.WriteDoBit((int)PAIX_PrismaticScanner.ePrismaticDOAddress.RingLaser_Control, false);

@@ -613,7 +613,7 @@ namespace IxdaTec.Sequences
                 if (_PatternResult.Status != eFoundStatus.Found
                     && _SequenceSetting.UseSubPatternOnFailure)
                 {
-                    _PatternInfo = _Patterns[_PageNo - 1 + _TotalWeldingStep];
+                    _PatternInfo = _Patterns[_PageNo - 1 + _ScannerCanvasUserCtrl.Model.Layers.Count()];
                     _PatternResult = _PatternAgent.Find(_PatternInfo, grabImage, _CameraDisplay, null);
                     Log.I($"Second Model Find : {_PatternResult.Status.ToString()}");
                     if (_PatternResult.Status == eFoundStatus.Found)
@@ -626,7 +626,7 @@ namespace IxdaTec.Sequences
                 }
             }
 
-            if (_PatternResult != null && _PatternResult.Status == eFoundStatus.Found)
+            if (_PatternResult != null && _PatternResult.Status == eFoundStatus.Found && checkScore)
                 WeldingCommon.Status.GetProcessingWeldingData().IsVisionNG = false;
             else
                 WeldingCommon.Status.GetProcessingWeldingData().IsVisionNG = true;
@@ -791,7 +791,7 @@ namespace IxdaTec.Sequences
         private SequenceActionResult SaveImagesEvent(SequenceContext context, string id,
             SequenceActionResult param)
         {
-            var inParam = visionParam;
+            var inParam = param.Param as SeqVisionData_Param;
             if (inParam != null && inParam != null)
             {
                 DateTime timeForImage = DateTime.Now;

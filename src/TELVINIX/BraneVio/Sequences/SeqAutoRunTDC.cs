@@ -399,6 +399,8 @@ namespace BraneVio.Sequences
                 Thread.Sleep(10);
             }
 
+            if (context.Stopped) return null;
+
             Log.I($"---> [WeldingStartReadBit] PLC_WELD_READY_REQ ON 감지 → WaitWeldingStart 이동", nameof(WeldingStartReadBit));
             return SequenceAction.Ok();
         }
@@ -466,7 +468,7 @@ namespace BraneVio.Sequences
             _Scanner.ExecuteList(_WeldingScannerListNo);
 
             Log.I($"[ExecuteWelding] ExecuteList 시작 - ListNo: {_WeldingScannerListNo}", nameof(ExecuteWelding));
-            _Scanner.WaitForListTaskCompleted(1000);
+            _Scanner.WaitForListTaskCompleted();
             Log.I($"[ExecuteWelding] WaitForListTaskCompleted 완료", nameof(ExecuteWelding));
             //Center Beam 출력 변경용 아날로그 PWM 전압 Off
             _IO._iOUnit.WriteDoBit(Convert.ToInt32(ePrismaticDOAddress.CoreLaser_Control), false);
@@ -546,6 +548,12 @@ namespace BraneVio.Sequences
         {
             Log.I($"[CheckCycleStop] 사이클 중지 여부 확인 중", nameof(CheckCycleStop));
             Status.SetWorkingPosition(eWorkingPosition.CheckCycleStop);
+
+            if (plcPageNo == 2)
+            {
+                Log.I($"[CheckCycleStop] Anode/Cathode 용접 완료 → SaveResultData 이동", nameof(CheckCycleStop));
+                return SEQ_SAVE_RESULT_DATA;
+            }
 
             Log.I($"[CheckCycleStop] 사이클 계속 진행 → CheckPageNo 이동", nameof(CheckCycleStop));
             return SEQ_CHECK_PAGENO;

@@ -18,6 +18,7 @@ namespace IxdaTec.Alarm
             if (alarm.Level == AlarmLevel.Critical)
             {
                 StopSequence("SeqAutoRun");
+                StopSequence("SeqAutoRunTDC");
             }
         }
     }
