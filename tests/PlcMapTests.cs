@@ -43,8 +43,7 @@ namespace ILSOS_PrismaticRD_PTOP.Tests
         {
             Plc.WriteDWord(eWordOutput.PC_ERROR_CODE, 70000);
             Assert.Equal(70000, Plc.ReadDWord((int)eWordOutput.PC_ERROR_CODE, PLCBase.ePLCDevice.D, false).Item2);
-            Host.PlcWord(eWordInput.EMPTY_38, 70000 & 0xFFFF);
-            Host.PlcWord(eWordInput.EMPTY_39, 1);
+            Plc.WriteDWord((int)eWordInput.EMPTY_38, 70000, PLCBase.ePLCDevice.D, false);
             Assert.Equal(70.0, Plc.ReadDWordByDivision(eWordInput.EMPTY_38));
             Plc.WriteWords(eWordOutput.PC_CELL_ID_01, eWordOutput.PC_CELL_ID_10, new short[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 });
             Assert.Equal(10, Plc.ReadWord((int)eWordOutput.PC_CELL_ID_10, PLCBase.ePLCDevice.D, false).Item2);
