@@ -206,7 +206,7 @@ namespace BraneVio.Sequences
 
             while (!context.Stopped)
             {
-                // ✅ 근본 원인 수정: _PLC가 null이면 영원히 대기하는 현상(무한 루프) 방지
+                // _PLC가 null이면 영원히 대기하는 현상(무한 루프) 방지
                 if (_PLC == null)
                 {
                     Log.E("[CheckPageNo] _PLC instance is null! Handshake cannot proceed.", nameof(CheckPageNo));
@@ -261,7 +261,7 @@ namespace BraneVio.Sequences
 
                 if (listCnt > 2)
                 {
-                    // ✅ 핵심 수정: 3개의 값을 모두 모았을 때 만 에러검사 및 검증을 실행합니다.
+                    // 3개의 값을 모두 모았을 때 만 에러검사 및 검증을 실행합니다.
                     if (plcPageNo > 2 || plcPageNo < 1)
                     {
                         Log.E($"[CheckPageNoComp] Invalid PageNo received: {plcPageNo}", nameof(CheckPageNoComp));
@@ -304,7 +304,7 @@ namespace BraneVio.Sequences
             Log.I($"[SetUploadWeldingList_SeqParams] PageNo [{_CurrentPageNo}] 용접 리스트 레이어 선택 시작", nameof(SetUploadWeldingList_SeqParams));
             Status.SetWorkingPosition(eWorkingPosition.DownloadWeldingProc);
 
-            // ✅ M_TDC_2PAGE 핵심 수정: 현재 페이지에 해당하는 Layer 선택 (이전: 항상 Layer 0)
+            // 현재 페이지에 해당하는 Layer 선택
             int totalLayers = _ScannerCanvasUserCtrl.Model.Layers.Count();
             if (totalLayers > _CurrentPageNo && _CurrentPageNo >= 0)
             {
@@ -319,14 +319,14 @@ namespace BraneVio.Sequences
                 Log.W($"[SetUploadWeldingList] Fallback Layer Name: [{_ScannerCanvasUserCtrl.Model.ActiveLayer.No}], Object Count: [{_SelectedObjectList.Count()}]", nameof(SetUploadWeldingList_SeqParams));
             }
 
-            // ✅ 핵심 수정: ListNo에 데이터가 없으면 즉시 실패 출력
+            // ListNo에 데이터가 없으면 즉시 실패 출력
             if (_SelectedObjectList == null || _SelectedObjectList.Count() == 0)
             {
                 Log.E($"[SetUploadWeldingList] No welding objects found! Sequence will fail.", nameof(SetUploadWeldingList_SeqParams));
                 return null;
             }
 
-            // ✅ 디버깅 로그: Group/Line 개수 로깅
+            // 디버깅 로그: Group/Line 개수 로깅
             var groups = _SelectedObjectList.OfType<Group>().ToList();
             int totalLines = groups.Sum(g => g.SubObjects.OfType<Line>().Count());
             Log.I($"[SetUploadWeldingList] Group Count: [{groups.Count}], Total Line Count: [{totalLines}]", nameof(SetUploadWeldingList_SeqParams));
@@ -376,7 +376,7 @@ namespace BraneVio.Sequences
 
             while (!context.Stopped)
             {
-                // ✅ 근본 원인 수정: _PLC가 null이면 영원히 대기하는 현상(무한 루프) 방지
+                // _PLC가 null이면 영원히 대기하는 현상(무한 루프) 방지
                 if (_PLC == null)
                 {
                     Log.E("[WeldingStartReadBit] _PLC instance is null!", nameof(WeldingStartReadBit));
