@@ -330,7 +330,7 @@ namespace IxdaTec.Sequences
             // Check Device Ready
             if (!CheckDeviceReady(context))
             {
-                WeldingCommon.Alarm.AlarmManager.Alarm(203001, true, true); //"Devices aren't active.";
+                WeldingCommon.Alarm.AlarmManager.Alarm((int)AlarmItem.A203001_FailedToInitializeDevice, true, true); //"Devices aren't active.";
                 Log.E("The devices are not active.", nameof(Sequence_Enter));
                 return null;
             }
@@ -338,7 +338,7 @@ namespace IxdaTec.Sequences
             // Sequence Variable Init
             if (!InitSequenceVariable(context))
             {
-                WeldingCommon.Alarm.AlarmManager.Alarm(203002, true, true); //"Sequence Variable Initializae Failed.";
+                WeldingCommon.Alarm.AlarmManager.Alarm((int)AlarmItem.A203002_FailedToInitializeSequenceVariable, true, true); //"Sequence Variable Initializae Failed.";
                 return null;
             }
 
@@ -357,7 +357,7 @@ namespace IxdaTec.Sequences
             // Check Sequence Run Condition
             if (!CheckCondition(context))
             {
-                WeldingCommon.Alarm.AlarmManager.Alarm(203003, true, true); //"Condition is not in state to start sequence.";
+                WeldingCommon.Alarm.AlarmManager.Alarm((int)AlarmItem.A203003_ConditionIsNotInStateToStartSequence, true, true); //"Condition is not in state to start sequence.";
                 Log.E("Condition is not in state to start sequence.", nameof(CheckInitCondition));
                 context.PutValue(ContextKey.KEY_SEQUENCE_RESULT, false);
                 return SEQ_COMPLETE;
@@ -1187,7 +1187,7 @@ namespace IxdaTec.Sequences
             };
             if (!result)
             {
-                WeldingCommon.Alarm.AlarmManager.Alarm(203000, true, true); //"Sequence Activity Failed.";
+                WeldingCommon.Alarm.AlarmManager.Alarm((int)AlarmItem.A203000_FailedToRunAutoSequence, true, true); //"Sequence Activity Failed.";
             }
             WeldingCommon.Status.SetWorkingPosition(eWorkingPosition.Finished);
             return SequenceAction.Ok(outParam);

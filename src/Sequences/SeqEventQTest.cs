@@ -109,14 +109,14 @@ namespace IxdaTec.Sequences
 
             if (!_Scanner.IsActivated)
             {
-                WeldingCommon.Alarm.AlarmManager.Alarm(203001, true, true);
+                WeldingCommon.Alarm.AlarmManager.Alarm((int)WeldingCommon.Alarm.AlarmItem.A203001_FailedToInitializeDevice, true, true);
                 Log.E("The devices are not active.", "Sequence_Enter");
                 return null;
             }
 
             if(!InitSequenceVariable(context))
             {
-                WeldingCommon.Alarm.AlarmManager.Alarm(203002, true, true);
+                WeldingCommon.Alarm.AlarmManager.Alarm((int)WeldingCommon.Alarm.AlarmItem.A203002_FailedToInitializeSequenceVariable, true, true);
                 return null;
             }
 

@@ -121,7 +121,7 @@ namespace IxdaTec.Sequences
         {
             int retval = context.RetryUntilSuccess(CheckRequest, int.MaxValue, 10);
 
-            if (retval == -4000)
+            if (retval == SequenceResult.ActionFailed)
             {
                 Log.E(string.Format("대기 시간 초과로 시퀀스 정지"), nameof(CheckInitCondition));
                 return null;
@@ -146,7 +146,7 @@ namespace IxdaTec.Sequences
         {
             //RetryUntilSuccess : 대기 시간이 끝나기 전까진 조건을 성공할때까지 계속 retry
             int retval = context.RetryUntilSuccess(() => _PLC.ReadBit(eCommonBitInput.PageChgReq).Item2 == true, _InitParam.TimeoutSec * 1000, 10);
-            if (retval == -4000)
+            if (retval == SequenceResult.ActionFailed)
             {
                 Log.FuncE("Get PLC Page Change Request On Timeout !", nameof(GetPLCPageChangeRequestOn));
                 return null;
@@ -200,7 +200,7 @@ namespace IxdaTec.Sequences
 
                 // 레이저 프로그램 Ready 응답
                 int retval = context.RetryUntilSuccess(_Laser.GetLaserReady, _InitParam.TimeoutSec * 1000, 1);
-                if (retval == -4000)
+                if (retval == SequenceResult.ActionFailed)
                 {
                     Log.E(string.Format("[Page Change Req] Laser Program Ready Timeout When LaserReady"), nameof(SetPCPageChangeRequestACKOn));
                     return null;
@@ -214,7 +214,7 @@ namespace IxdaTec.Sequences
                 if (_LaserTruFiber.UpdatesDatasIfChanged(SetProgramSrc))
                 {
                     retval = context.RetryUntilSuccess(_LaserTruFiber.GetProgramCompleted, _InitParam.TimeoutSec * 1000, 10);
-                    if (retval == -4000)
+                    if (retval == SequenceResult.ActionFailed)
                     {
                         Log.E(string.Format("[Page Change Req] Laser Program Completed Timeout When Parameter Changes"), nameof(SetPCPageChangeRequestACKOn));
                         return null;
@@ -222,7 +222,7 @@ namespace IxdaTec.Sequences
                     Log.D(string.Format("[Page Change Req] Laser Program Completed OK When Data Updated"), nameof(SetPCPageChangeRequestACKOn));
                 }
                 retval = context.RetryUntilSuccess(() => LaserReadyResponse(), _InitParam.TimeoutSec * 1000, 1);
-                if (retval == -4000)
+                if (retval == SequenceResult.ActionFailed)
                 {
                     Log.E(string.Format("[Page Change Req] Laser Program Ready Timeout When LaserReadyResponse"), nameof(SetPCPageChangeRequestACKOn));
                     return null;
@@ -268,7 +268,7 @@ namespace IxdaTec.Sequences
         SequenceActionResult GetPLCPageChangeRequestOff(SequenceContext context, string id, SequenceActionResult param)
         {
             int retval = context.RetryUntilSuccess(() => _PLC.ReadBit(eCommonBitInput.PageChgReq).Item2 == false, _InitParam.TimeoutSec * 1000, 10);
-            if (retval == -4000)
+            if (retval == SequenceResult.ActionFailed)
             {
                 Log.FuncE($"Get PLC Page Change Request OFF Timeout ! : {eCommonBitInput.PageChgReq}", nameof(GetPLCPageChangeRequestOff));
                 return null;

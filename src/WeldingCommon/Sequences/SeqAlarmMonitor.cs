@@ -2,6 +2,7 @@ using Aurora.Api;
 using AuroraIO.AJINEXTEK.AjinIO;
 using AuroraLaser;
 using AuroraLaser.Trumpf;
+using IxdaTec.Alarm;
 using IxdaTec.Device;
 using IxdaTec.Device.IO;
 using WeldingCommon.Settings;
@@ -190,18 +191,18 @@ namespace WeldingCommon.Sequences
 					var light = _Plc.ReadBit(PLCControllerPrismaticScanner.eBitInput.PLC_LIGHT_ALARM_STATUS);
 					if (light.Item2 == true)
 					{
-						AlarmManager.Alarm(210004, true, true);
+						AlarmManager.Alarm(AlarmCode_PrismaticScanner.ALARM_DEVICE_PLC_Light, true, true);
                         
 					}
 					var heavy = _Plc.ReadBit(PLCControllerPrismaticScanner.eBitInput.PLC_HEAVY_ALARM_STATUS);
 					if (heavy.Item2 == true)
 					{
-						AlarmManager.Alarm(210005, true, true);
+						AlarmManager.Alarm(AlarmCode_PrismaticScanner.ALARM_DEVICE_PLC_Heavy, true, true);
 					}
 					var door = _Plc.ReadBit(PLCControllerPrismaticScanner.eBitInput.PLC_DOOR_INTERLOCK);
 					if (door.Item2 == true)
 					{
-						AlarmManager.Alarm(210006, true, true);
+						AlarmManager.Alarm(AlarmCode_PrismaticScanner.ALARM_DEVICE_PLC_DOOR_INTERLOCK, true, true);
 					}
 					
 				}
