@@ -135,11 +135,11 @@ namespace IxdaTec.Recipes
                 var activeParm1 =    RecipeHelper.getRecipeInfo(recipe.Name);
                 for (var i = 0; i < 3; i++)
                 {
-                    var scanparm1Compare = new ObservableCollection<PropertyDiff>();
+                    var scanParamDiffs = new ObservableCollection<PropertyDiff>();
                     CompareHelper.Fill(
                         activeParm.ReadOnlyScanParams[i],
                         activeParm1.ReadOnlyScanParams[i],
-                        scanparm1Compare,
+                        scanParamDiffs,
                         new CompareHelper.FieldSpec<ScannerParam>("Draw Speed", x => x.MarkSpeed),
                         new CompareHelper.FieldSpec<ScannerParam>("Jump Speed", x => x.JumpSpeed),
                         new CompareHelper.FieldSpec<ScannerParam>("Power#1", x => x.LaserPower1),
@@ -149,11 +149,11 @@ namespace IxdaTec.Recipes
                         new CompareHelper.FieldSpec<ScannerParam>("RampingEndPower", x => x.RampingEndPower),
                         new CompareHelper.FieldSpec<ScannerParam>("RampingEndDist", x => x.RampingEndDist)
                     );
-                    if (scanparm1Compare.Count > 0)
+                    if (scanParamDiffs.Count > 0)
                     {
                         Log.FuncI($"ScanParameter{i + 1} Recipe Changed") ;
-                        _aurora.RecipeManager.RchHandler().AppendChangedItem(recipe.Name + $"-ScanParam{i + 1}", scanparm1Compare);
-                        foreach (var diff in scanparm1Compare) Log.V($"{diff}");
+                        _aurora.RecipeManager.RchHandler().AppendChangedItem(recipe.Name + $"-ScanParam{i + 1}", scanParamDiffs);
+                        foreach (var diff in scanParamDiffs) Log.V($"{diff}");
                     }
 
 

@@ -64,7 +64,7 @@ namespace IxdaTec.Sequences
 
         private const string SEQ_EXECUTE_WELDING = "Execute Welding";
 
-        private const string SEQ_CHECK_VISION_COMPENSION_USE = "Check Vision Compensation Use";
+        private const string SEQ_CHECK_VISION_COMPENSATION_USE = "Check Vision Compensation Use";
 
         private const string SEQ_CHECK_PLC_WELDING_COMPLETE = "Check Rewelding Request";
 
@@ -95,7 +95,7 @@ namespace IxdaTec.Sequences
         private CameraAgentBase _CameraAgent;
         private ICameraDisplay _CameraDisplay;
         private CamConfig _CamConfig;
-        private int _Raduis_Pixel;
+        private int _Radius_Pixel;
 
         private MIL_ID _GrabImage = MIL.M_NULL;
 
@@ -135,7 +135,7 @@ namespace IxdaTec.Sequences
             builder.AddAction(SEQ_GET_PARAMS_RECEIVE_CELL_INFO_SEQ, GetReceiveCellInfo_SeqResult);
             builder.AddAction(SEQ_SET_PC_WELD_READY_ACK_ON_WITH_CELL, SetPcWeldReadyAckOnWithCell);
             builder.AddAction(SEQ_GET_PLC_WELD_READY_REQ_OFF, GetPlcWeldReadyReqOff);
-            builder.AddDecision(SEQ_CHECK_VISION_COMPENSION_USE, CheckVisionCompensationUse);
+            builder.AddDecision(SEQ_CHECK_VISION_COMPENSATION_USE, CheckVisionCompensationUse);
             builder.AddAction(SEQ_MEASURE_CELL_POSITION, MeasureCellPosition);
             builder.AddAction(SEQ_SET_MIL_MODEL_FINDER_SEQ, SetMilModelFinder_SeqParams);
             builder.AddSubsequence(SEQ_DO_ID_MIL_MODEL_FINDER_SEQ, SequenceManager.GetSeqBuilder_SeqScoutFlyingVision());
@@ -169,7 +169,7 @@ namespace IxdaTec.Sequences
               > builder[SEQ_GET_PARAMS_RECEIVE_CELL_INFO_SEQ]
               > builder[SEQ_SET_PC_WELD_READY_ACK_ON_WITH_CELL]
               > builder[SEQ_GET_PLC_WELD_READY_REQ_OFF]
-              > builder[SEQ_CHECK_VISION_COMPENSION_USE]
+              > builder[SEQ_CHECK_VISION_COMPENSATION_USE]
               > builder[SEQ_MEASURE_CELL_POSITION]
               > builder[SEQ_SET_MIL_MODEL_FINDER_SEQ]
               > builder[SEQ_DO_ID_MIL_MODEL_FINDER_SEQ]
@@ -201,7 +201,7 @@ namespace IxdaTec.Sequences
                 );
 
             builder.Flows(
-                builder[SEQ_CHECK_VISION_COMPENSION_USE]
+                builder[SEQ_CHECK_VISION_COMPENSATION_USE]
                 > builder[SEQ_SET_PC_WELD_READY_ACK_OFF]
                 );
 
@@ -211,7 +211,7 @@ namespace IxdaTec.Sequences
                 > builder[SEQ_SET_PC_PAGE_CHANGE_COMPLETE_ON]
                 > builder[SEQ_GET_PLC_PAGE_REQ_OFF]
                 > builder[SEQ_SET_PC_PAGE_CHANGE_COMPLETE_OFF]
-                > builder[SEQ_CHECK_VISION_COMPENSION_USE]
+                > builder[SEQ_CHECK_VISION_COMPENSATION_USE]
                 );
 
             builder.OnStopped(OnStopped);
@@ -323,14 +323,14 @@ namespace IxdaTec.Sequences
 
         private SequenceActionResult GetPlcWeldReadyReqOff(SequenceContext context, string id, SequenceActionResult param)
         {
-            Func<bool> daqReady = () =>
+            Func<bool> weldReadyRequestOff = () =>
             {
                 return !_PLC.ReadBit(PLCControllerPrismaticScanner.eBitInput.PLC_WELD_READY_REQ).Item2;
             };
 
-            var daqReadyResult = context.RetryUntilSuccess(daqReady, timeoutSeconds * 1000, 100);
+            var weldReadyRequestOffResult = context.RetryUntilSuccess(weldReadyRequestOff, timeoutSeconds * 1000, 100);
 
-            if (daqReadyResult == RESULT_CANCELED_BY_TIMEOUT)
+            if (weldReadyRequestOffResult == RESULT_CANCELED_BY_TIMEOUT)
             {
                 Log.FuncE("Get PLC Weld Ready Request OFF Timeout !", nameof(GetPlcWeldReadyReqOff));
                 return null;

@@ -40,7 +40,7 @@ namespace IxdaTec.Sequences
         private const string SEQ_GET_PARAMS_PLC_PAGE_CHANGE_OR_WELD_REQ_INTERFACE_SEQ = "Get Sequence Result (ExecutePlcPageChangeOrWeldRequestInterface Seq)";
 
         private const string SEQ_CHECK_CELL_INFO_RECEIVE = "Check Cell Info Receive";
-        private const string SEQ_CHECK_WELDDING_RETRY = "Check Welding Retry";
+        private const string SEQ_CHECK_WELDING_RETRY = "Check Welding Retry";
 
         private const string SEQ_GET_PARAMS_RECEIVE_CELL_INFO_SEQ = "Get Sequence Result (ReceiveCellInfo Seq)";
         private const string SEQ_DO_ID_RECEIVE_CELL_INFO_SEQ = "Process (ReceiveCellInfo Seq)";
@@ -48,9 +48,9 @@ namespace IxdaTec.Sequences
         private const string SEQ_JOIN_CELL_INFO_RECEIVE = "Complete Check Cell Info Receive";
         
 
-        private const string SEQ_CHECK_VISION_COMPENSION_USE = "Check Vision Compensation Use";
+        private const string SEQ_CHECK_VISION_COMPENSATION_USE = "Check Vision Compensation Use";
         private const string SEQ_DO_VISION_JOB = "Do Vision Job";
-        private const string SEQ_JOIN_VISION_COMPENSION = "Complete Vision Compensation";
+        private const string SEQ_JOIN_VISION_COMPENSATION = "Complete Vision Compensation";
 
         private const string SEQ_CHECK_SAVE_WELD_IMAGE = "Check Save Weld Image";
         private const string SEQ_SAVE_WELD_IMAGE = "Save Weld Image";
@@ -181,7 +181,7 @@ namespace IxdaTec.Sequences
             builder.AddFork(SEQ_FORK_CHECK_SEQ_SETTING);
 
             builder.AddDecision(SEQ_CHECK_CELL_INFO_RECEIVE, CheckCellInfoReceive);
-            builder.AddDecision(SEQ_CHECK_WELDDING_RETRY, CheckWeldingRetry);
+            builder.AddDecision(SEQ_CHECK_WELDING_RETRY, CheckWeldingRetry);
 
             builder.AddAction(SEQ_SET_PARAMS_RECEIVE_CELL_INFO_SEQ, SetReceiveCellInfo_SeqParams);
             builder.AddSubsequence(SEQ_DO_ID_RECEIVE_CELL_INFO_SEQ, SequenceManager.GetSeqBuilder_SeqReceiveCellInfo());
@@ -189,9 +189,9 @@ namespace IxdaTec.Sequences
             builder.AddAction(SEQ_JOIN_CELL_INFO_RECEIVE, JoinCellInfoReceive);
 
 
-            builder.AddDecision(SEQ_CHECK_VISION_COMPENSION_USE, CheckVisionCompensationUse);
+            builder.AddDecision(SEQ_CHECK_VISION_COMPENSATION_USE, CheckVisionCompensationUse);
             builder.AddAction(SEQ_DO_VISION_JOB, DoVisionJob);
-            builder.AddAction(SEQ_JOIN_VISION_COMPENSION, JoinVisionCompensation);
+            builder.AddAction(SEQ_JOIN_VISION_COMPENSATION, JoinVisionCompensation);
 
 
             builder.AddDecision(SEQ_CHECK_SAVE_WELD_IMAGE, CheckSaveWeldImage);
@@ -235,7 +235,7 @@ namespace IxdaTec.Sequences
             builder.Flows(
                 builder[SEQ_FORK_CHECK_SEQ_SETTING]
                     > builder[SEQ_CHECK_CELL_INFO_RECEIVE]
-                    > builder[SEQ_CHECK_WELDDING_RETRY]
+                    > builder[SEQ_CHECK_WELDING_RETRY]
                     > builder[SEQ_SET_PARAMS_RECEIVE_CELL_INFO_SEQ]
                     > builder[SEQ_DO_ID_RECEIVE_CELL_INFO_SEQ]
                     > builder[SEQ_GET_PARAMS_RECEIVE_CELL_INFO_SEQ]
@@ -265,10 +265,10 @@ namespace IxdaTec.Sequences
 
             builder.Flows(
                 builder[SEQ_FORK_CHECK_SEQ_SETTING]
-                    > builder[SEQ_CHECK_VISION_COMPENSION_USE]
+                    > builder[SEQ_CHECK_VISION_COMPENSATION_USE]
                     > builder[SEQ_DO_VISION_JOB]
                     > builder[SEQ_SEND_EVENT_SENDER].Send(EVENT_TRIGGER_SAVE_FILE)
-                    > builder[SEQ_JOIN_VISION_COMPENSION]
+                    > builder[SEQ_JOIN_VISION_COMPENSATION]
                     > builder[SEQ_JOIN_CHECK_SEQ_SETTING]);
 
             builder.Flows(builder[SEQ_EVENT_Q_SAVE_FILE].On(EVENT_TRIGGER_SAVE_FILE)
@@ -285,12 +285,12 @@ namespace IxdaTec.Sequences
                            > builder[SEQ_JOIN_CELL_INFO_RECEIVE]);
 
             builder.Flows(
-                builder[SEQ_CHECK_WELDDING_RETRY]
+                builder[SEQ_CHECK_WELDING_RETRY]
                        > builder[SEQ_JOIN_CELL_INFO_RECEIVE]);
 
             builder.Flows(
-                builder[SEQ_CHECK_VISION_COMPENSION_USE]
-                       > builder[SEQ_JOIN_VISION_COMPENSION]);
+                builder[SEQ_CHECK_VISION_COMPENSATION_USE]
+                       > builder[SEQ_JOIN_VISION_COMPENSATION]);
 
 
 
@@ -515,7 +515,7 @@ namespace IxdaTec.Sequences
             if (_SequenceSetting.UseCellReport)
             {
                 Log.I(string.Format(SEQ_CHECK_CELL_INFO_RECEIVE), nameof(CheckCellInfoReceive));
-                return SEQ_CHECK_WELDDING_RETRY;
+                return SEQ_CHECK_WELDING_RETRY;
             }
 
             Log.I(string.Format($"Pass Cell Info Receive"), nameof(CheckCellInfoReceive));
@@ -570,7 +570,7 @@ namespace IxdaTec.Sequences
             _OffsetXfromModelFinder = 0;
             _OffsetYfromModelFinder = 0;
             Log.I(string.Format($"Unuse Image Acquire"), nameof(CheckVisionCompensationUse));
-            return SEQ_JOIN_VISION_COMPENSION;
+            return SEQ_JOIN_VISION_COMPENSATION;
         }
 
         private SequenceActionResult DoVisionJob(SequenceContext context, string id,
@@ -729,9 +729,8 @@ namespace IxdaTec.Sequences
             {
                 originalImageID = originalImageId,
                 overlayImageID = overlayImageId,
-                IsSuccess = WeldingCommon.Status.GetProcessingWeldingData().IsVisionNG
-                            ? false : true,
-                VisionData_Foler = _SequenceSetting.VisionFolderName,
+                IsSuccess = !WeldingCommon.Status.GetProcessingWeldingData().IsVisionNG,
+                VisionData_Folder = _SequenceSetting.VisionFolderName,
                 CellId = WeldingCommon.Status.GetProcessingWeldingData().CellId
             };
             return SequenceAction.Ok(visionParam);
@@ -796,7 +795,7 @@ namespace IxdaTec.Sequences
             {
                 DateTime timeForImage = DateTime.Now;
 
-                string imageFolderPath = inParam.VisionData_Foler;
+                string imageFolderPath = inParam.VisionData_Folder;
 
                 string path = System.IO.Path.Combine(imageFolderPath,
                                                      timeForImage.ToString("yyyy"),
@@ -903,9 +902,8 @@ namespace IxdaTec.Sequences
             {
                 originalImageID = originalImageId,
                 overlayImageID = overlayImageId,
-                IsSuccess = WeldingCommon.Status.GetProcessingWeldingData().IsVisionNG
-                            ? false : true,
-                VisionData_Foler = _SequenceSetting.WeldResultFolderName,
+                IsSuccess = !WeldingCommon.Status.GetProcessingWeldingData().IsVisionNG,
+                VisionData_Folder = _SequenceSetting.WeldResultFolderName,
                 CellId = WeldingCommon.Status.GetProcessingWeldingData().CellId
             };
             return SequenceAction.Ok(visionParam);
@@ -919,7 +917,7 @@ namespace IxdaTec.Sequences
         }
         #endregion
 
-        #region SEQ_JOIN_VISION_COMPENSION
+        #region SEQ_JOIN_VISION_COMPENSATION
         private SequenceActionResult JoinVisionCompensation(SequenceContext context, string id,
             SequenceActionResult param)
         {

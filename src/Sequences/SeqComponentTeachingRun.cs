@@ -67,7 +67,7 @@ namespace IxdaTec.Sequences
         private Queue<List<IDrawObject>> _DivideObjectsQueue;
         private List<IDrawObject> _TargetObjects;
 
-        private static DateTime _SequenceCompleteTime;
+        private static DateTime _WeldingStartTime;
         private static TimeSpan _MeasurementSpanTime;
         private static TimeSpan _ScannerSaveLogTime;
         private static DateTime _partialWeldingStartTime;
@@ -81,7 +81,7 @@ namespace IxdaTec.Sequences
         /// <summary>
         /// Current Index
         /// </summary>
-        private static int _CurrentobjectIndex = 0;
+        private static int _CurrentObjectIndex = 0;
         /// <summary>
         /// Before Index
         /// </summary>
@@ -265,7 +265,7 @@ namespace IxdaTec.Sequences
 
             #region DivideObjectsQueue
 
-            _CurrentobjectIndex = 0;
+            _CurrentObjectIndex = 0;
             _BeforeObjectIndex = 0;
             _CountWeldingObject = 0;
             _BeforeParameterNo = -1;
@@ -334,7 +334,7 @@ namespace IxdaTec.Sequences
             return Ok();
         }
 
-        private void SaveScannerRecordFileForamt()
+        private void SaveScannerRecordFileFormat()
         {
             if (_Scanner.Config.UseRecordSignal)
             {
@@ -349,13 +349,13 @@ namespace IxdaTec.Sequences
         private SequenceActionResult StartWelding(SequenceContext context, string id, SequenceActionResult param)
         {
             Log.D(string.Format("[ComponentTeachingRun] Start Component Welding"));
-            _SequenceCompleteTime = DateTime.Now;
+            _WeldingStartTime = DateTime.Now;
             _DivideObjectsQueue = BuildDivideObjectsQueue(_SelectedObjectList);
             Log.I($"Divided DrawObjects List Count[{_DivideObjectsQueue.Count}]");
             return Ok();
         }
 
-        public static Queue<List<IDrawObject>> SplitBySerialize(List<IDrawObject> source)
+        public static Queue<List<IDrawObject>> SplitByScannerParamID(List<IDrawObject> source)
         {
             var result = new Queue<List<IDrawObject>>();
             if (source == null || source.Count == 0) return result;
@@ -391,7 +391,7 @@ namespace IxdaTec.Sequences
                     // flush Buffer First(Keep Order)
                     if (buffer.Count > 0)
                     {
-                        foreach (var list in SplitBySerialize(buffer))
+                        foreach (var list in SplitByScannerParamID(buffer))
                             result.Enqueue(list);
 
                         buffer.Clear();
@@ -408,7 +408,7 @@ namespace IxdaTec.Sequences
             // flush reamin buffer
             if (buffer.Count > 0)
             {
-                foreach (var list in SplitBySerialize(buffer))
+                foreach (var list in SplitByScannerParamID(buffer))
                     result.Enqueue(list);
             }
 
@@ -450,10 +450,10 @@ namespace IxdaTec.Sequences
         {
             _partialWeldingStartTime = System.DateTime.Now;
 
-            List<IDrawObject> copiedContainerDrawObjectList = _DivideObjectsQueue.Peek();
+            List<IDrawObject> currentDrawObjectList = _DivideObjectsQueue.Peek();
 
-            var targetIndex = copiedContainerDrawObjectList[0].ScannerParamID - 1;
-            Log.I($"Remain Divided DrawObjects Count[{copiedContainerDrawObjectList.Count}] / ParameterNo[{targetIndex + 1}]");
+            var targetIndex = currentDrawObjectList[0].ScannerParamID - 1;
+            Log.I($"Remain Divided DrawObjects Count[{currentDrawObjectList.Count}] / ParameterNo[{targetIndex + 1}]");
 
             int SlotNo = _plc.ReadWord(PLCControllerPrismaticScanner.eWordInput.PLC_CURRENT_SLOT_NO).Item2;
 
@@ -560,8 +560,8 @@ namespace IxdaTec.Sequences
                 _ScannerSaveLogTime += DateTime.Now.Subtract(st);
             }
 
-            SaveScannerRecordFileForamt();
-            Log.D($"[ComponentTeachingRun] SaveScannerRecordFileForamt Time : {_ScannerSaveLogTime.TotalMilliseconds}");
+            SaveScannerRecordFileFormat();
+            Log.D($"[ComponentTeachingRun] SaveScannerRecordFileFormat Time : {_ScannerSaveLogTime.TotalMilliseconds}");
 
             var partialWeldingDuration = DateTime.Now.Subtract(_partialWeldingStartTime);
             Log.D($"[TactTime] Complete Partial Component Weld : {partialWeldingDuration.TotalMilliseconds}");
@@ -577,7 +577,7 @@ namespace IxdaTec.Sequences
 
         private SequenceActionResult EndWelding(SequenceContext context, string id, SequenceActionResult param)
         {
-            _MeasurementSpanTime = DateTime.Now.Subtract(_SequenceCompleteTime);
+            _MeasurementSpanTime = DateTime.Now.Subtract(_WeldingStartTime);
             Log.D($"[TactTime] Complete All Component Weld : {_MeasurementSpanTime.TotalMilliseconds}");
 
             _Scanner.WriteDA(1, 0, eFunctionType.Wobbel);
@@ -634,7 +634,7 @@ namespace IxdaTec.Sequences
 
         private void OnForceError(SequenceContext context, string arg2)
         {
-            SaveScannerRecordFileForamt();
+            SaveScannerRecordFileFormat();
 
             _Scanner.StopExecution();
             _Scanner.WriteDA(1, 0, eFunctionType.Wobbel);
@@ -651,7 +651,7 @@ namespace IxdaTec.Sequences
 
         private void OnStopped(SequenceContext context)
         {
-            SaveScannerRecordFileForamt();
+            SaveScannerRecordFileFormat();
 
             _Scanner.StopExecution();
             _Scanner.WriteDA(1, 0, eFunctionType.Wobbel);

@@ -20,7 +20,7 @@ namespace IxdaTec.Sequences
             public MIL_ID originalImageID;
             public MIL_ID overlayImageID;
             public bool IsSuccess;
-            public string VisionData_Foler;
+            public string VisionData_Folder;
         };
 
         private const string SEQ_ENTER = "SEQ_ENTER";
@@ -32,7 +32,7 @@ namespace IxdaTec.Sequences
         private const string SEQ_SAVE_IMAGES = "Save Images";
         private const string SEQ_COMPLETE = "Complete";
 
-        private bool _SuccessVisionCompension = false;
+        private bool _SuccessVisionCompensation = false;
         private int _SeqCount = 0;
         private int _RetryCount = 0;
         private double _OffsetXfromModelFinder = 0;
@@ -184,12 +184,12 @@ namespace IxdaTec.Sequences
             if(_PatternResult.Status== eFoundStatus.Found)
             {
                 _PatternAgent.Draw(_PatternInfo, _PatternResult, _CameraDisplay);
-                _SuccessVisionCompension = true;
+                _SuccessVisionCompensation = true;
                 Log.D("Pattern Find Success!!", "MoveScanner");
             }
             else
             {
-                _SuccessVisionCompension = false;
+                _SuccessVisionCompensation = false;
             }
 
             Log.D("Pattern Find Complete", "MoveScanner");
@@ -202,10 +202,9 @@ namespace IxdaTec.Sequences
             {
                 originalImageID = originalImageID,
                 overlayImageID = overlayImageID,
-                IsSuccess = _SuccessVisionCompension,
-                VisionData_Foler = _SequenceSetting.VisionFolderName,
-            };
-            return SequenceAction.Ok(param2);
+                IsSuccess = _SuccessVisionCompensation,
+                VisionData_Folder = _SequenceSetting.VisionFolderName,
+            });
         }
 
 
@@ -219,12 +218,12 @@ namespace IxdaTec.Sequences
         private SequenceActionResult SaveImagesEvent(SequenceContext? context, string id, SequenceActionResult param)
         {
             SeqVisionData_Param imageData = param.Param as SeqVisionData_Param;
-            string visionData_Fodler = imageData.VisionData_Foler;
+            string visionDataFolder = imageData.VisionData_Folder;
             string rawSubFolder = imageData.IsSuccess ? "OK" : "NG";
             string resultSubFolder = imageData.IsSuccess ? "OK" : "NG";
             string dateString = DateTime.Now.ToString("yyMMdd-HHmmss_fff");
-            string rawPath = visionData_Fodler + @"\Raw\" + rawSubFolder + @"\" + dateString + ".png";
-            string resultPath = visionData_Fodler + @"\Result\" + resultSubFolder + @"\" + dateString + ".png";
+            string rawPath = visionDataFolder + @"\Raw\" + rawSubFolder + @"\" + dateString + ".png";
+            string resultPath = visionDataFolder + @"\Result\" + resultSubFolder + @"\" + dateString + ".png";
 
             if (imageData.originalImageID != MIL.M_NULL)
             {

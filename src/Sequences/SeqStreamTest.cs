@@ -310,7 +310,7 @@ namespace IxdaTec.Sequences
             _InputdataLBAD.dOuterDiameter = (double)5.0;
 
             // 서버로 요청 데이터를 보내고 응답 데이터를 수신합니다.
-            object response2 = _Client.RequestNReply(_InputdataLBAD, "MessageNameJSON");
+            object response2 = _Client.RequestNReply(inputDataLBAD, "MessageNameJSON");
             if (response2 != null)
             {
                 #region 내가 임의로 넣은 더미 데이터 출력

@@ -7,7 +7,7 @@ namespace IxdaTec.Sequences
         public MIL_ID originalImageID;
         public MIL_ID overlayImageID;
         public bool IsSuccess;
-        public string VisionData_Foler;
+        public string VisionData_Folder;
         public string CellId;
     }
 }

@@ -165,9 +165,9 @@ namespace IxdaTec.Views
 
         private void VisibleChanged(object obj)
         {
-            bool flag = (bool)obj;
+            bool isVisible = (bool)obj;
 
-            if (flag)
+            if (isVisible)
             {
                 _MonitorTimer.Start();
             }

@@ -498,7 +498,7 @@ namespace BraneVio.Sequences
 
             _WeldingSpanTime = DateTime.Now.Subtract(startDT);
 
-            Log.D(string.Format($"[ExecuteWelding] SaveScannerRecordFileForamt Time : {_WeldingSpanTime.TotalMilliseconds}"), nameof(ExecuteWelding));
+            Log.D(string.Format($"[ExecuteWelding] SaveScannerRecordFileFormat Time : {_WeldingSpanTime.TotalMilliseconds}"), nameof(ExecuteWelding));
             startDT = DateTime.Now;
             _Scanner.JumpAbs(0, 0, eFunctionType.None);
             _Scanner.SelectCorrectionTable(1);
@@ -565,7 +565,7 @@ namespace BraneVio.Sequences
             Status.SetWorkingPosition(eWorkingPosition.SaveProcData);
 
             //Check and Set Before Complete
-            SaveScannerRecordFileForamt();
+            SaveScannerRecordFileFormat();
 
             context.PutValue(ContextKey.KEY_SEQUENCE_RESULT, true);
 
@@ -577,22 +577,22 @@ namespace BraneVio.Sequences
             return SequenceAction.Ok();
         }
 
-        private void SaveScannerRecordFileForamt()
+        private void SaveScannerRecordFileFormat()
         {
-            Log.I($"[SaveScannerRecordFileForamt] 노드 Start", nameof(SaveScannerRecordFileForamt));
+            Log.I($"[SaveScannerRecordFileFormat] 노드 Start", nameof(SaveScannerRecordFileFormat));
 
             //A모드 용접 수행 후 Offset 사안 대비 Record 함수 조치
             _Scanner.SaveRecord("AutoRunTDC");
 
-            Log.I($"[SaveResultData] SaveRecord Complete", nameof(SaveScannerRecordFileForamt));
+            Log.I($"[SaveResultData] SaveRecord Complete", nameof(SaveScannerRecordFileFormat));
 
             _Scanner.JumpAbs(0, 0, eFunctionType.None);
             _Scanner.SelectCorrectionTable(1);
 
-            Log.D($"[SaveResultData] JumpAbs + SelectCorrectionTable Complete", nameof(SaveScannerRecordFileForamt));
+            Log.D($"[SaveResultData] JumpAbs + SelectCorrectionTable Complete", nameof(SaveScannerRecordFileFormat));
 
 
-            Log.I($"[SaveScannerRecordFileForamt] 노드 End", nameof(SaveScannerRecordFileForamt));
+            Log.I($"[SaveScannerRecordFileFormat] 노드 End", nameof(SaveScannerRecordFileFormat));
         }
 
         private SequenceActionResult WriteCompletionPLCBit(SequenceContext context, string id, SequenceActionResult param)

@@ -227,8 +227,8 @@ namespace WeldingCommon.Sequences
                 }
                 else
                 {
-					var scanner = _Scanner.GetLastError();
-					if (scanner != 0)
+					var lastError = _Scanner.GetLastError();
+					if (lastError != 0)
 					{
 
 					}
