@@ -74,7 +74,7 @@ namespace IxdaTec
                 await ActivateDevices();
             }
 
-            AuroraEx.RchHandler(AuroraEnv.RecipeManager).RegistryDeviceHandler(AuroraEnv);
+            AuroraEnv.RecipeManager.RchHandler().RegistryDeviceHandler(AuroraEnv);
             new IxdaTec.Recipes.RMSHandlerForScanner().RegistryDeviceHandler(AuroraEnv);
 
             AuroraEnv.SequenceEntry["SeqAlarmMonitor"].Start();
@@ -183,9 +183,7 @@ namespace IxdaTec
             register.Invoke("EquipmentSpecificModel", new EquipmentSpecificModel_PrismaticScanner(),
                 new ModelItemEditorFactory((id, item) =>
                 {
-                    var VM = new UCModelEditorViewModel(AuroraEnv);
-                    var newEditor = new UCModelEditor(VM, ModelExternalDelegate.ExternalCreateEquipmentSpecificEditor);
-                    return newEditor;
+                    return new UCModelEditor(new UCModelEditorViewModel(AuroraEnv), ModelExternalDelegate.ExternalCreateEquipmentSpecificEditor);
                 }));
 
             base.RegisterModels(register);

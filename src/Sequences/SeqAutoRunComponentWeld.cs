@@ -16,7 +16,6 @@ using WeldingCommon.Sequences;
 using WeldingCommon.Settings;
 using VisionCommon;
 using static WeldingCommon.Status;
-using WeldingCommon.Alarm;
 
 namespace IxdaTec.Sequences
 {
@@ -260,9 +259,7 @@ namespace IxdaTec.Sequences
             }
             else
             {
-                DateTime startAoutRunTime = DateTime.Now;
-
-                context.PutValue(ContextKey.KEY_SEQUENCE_START_TIME, startAoutRunTime);                
+                context.PutValue(ContextKey.KEY_SEQUENCE_START_TIME, DateTime.Now);
                 return SEQ_GET_PLC_WELD_READY_REQ_ON;
             }
         }
@@ -297,9 +294,7 @@ namespace IxdaTec.Sequences
 
         private SequenceActionResult SetReceiveCellInfo_SeqParams(SequenceContext context, string id, SequenceActionResult param)
         {
-            SeqReceiveCellInfo_InitParam resultParam = new SeqReceiveCellInfo_InitParam();
-
-            return SequenceAction.Ok(resultParam);
+            return SequenceAction.Ok(new SeqReceiveCellInfo_InitParam());
         }
 
         private SequenceActionResult GetReceiveCellInfo_SeqResult(SequenceContext context, string id, SequenceActionResult param)
@@ -539,7 +534,7 @@ namespace IxdaTec.Sequences
             {
                 if (!context.Devices[name].IsActivated)
                 {
-                    result = (!false) ? false : false;
+                    result = false;
                 }
             }
 

@@ -364,8 +364,7 @@ namespace IxdaTec.Sequences
             }
 
             // Save Sequence Last Running Date Time
-            DateTime dateTime = DateTime.Now;
-            context.PutValue(ContextKey.KEY_SEQUENCE_START_TIME, dateTime);
+            context.PutValue(ContextKey.KEY_SEQUENCE_START_TIME, DateTime.Now);
 
             // Vision Light
             if (_SequenceSetting.UseCellOffset)
@@ -443,7 +442,7 @@ namespace IxdaTec.Sequences
             _PreviousTotalWeldingStep = _TotalWeldingStep;
 
             _PageNo = outParam.PLCPageNo;
-            _TotalWeldingStep = Convert.ToInt16(_PLC.ReadWord(PLCControllerPrismaticScanner.eWordInput.PLC_STEP_NO).Item2);
+            _TotalWeldingStep = _PLC.ReadWord(PLCControllerPrismaticScanner.eWordInput.PLC_STEP_NO).Item2;
             _SequenceSetting.LastPageNo = _PageNo;
             context.Settings.Save("Sequence", _SequenceSetting, "SeqAutoRunPrismaticScanner_New");
 
@@ -741,9 +740,8 @@ namespace IxdaTec.Sequences
         /// </summary>
         private bool IsHigherLimitScore(double limitScore, ePatternType patternType)
         {
-            double score = -1;
             // Extract Score
-            score = GetPatternScore(patternType);
+            double score = GetPatternScore(patternType);
 
             Log.I($"Extract Score : {score}; Limit Score : {limitScore}");
 
@@ -791,7 +789,7 @@ namespace IxdaTec.Sequences
             SequenceActionResult param)
         {
             var inParam = param.Param as SeqVisionData_Param;
-            if (inParam != null && inParam != null)
+            if (inParam != null)
             {
                 DateTime timeForImage = DateTime.Now;
 
@@ -969,7 +967,7 @@ namespace IxdaTec.Sequences
            SequenceActionResult param)
         {
             _PLC.WriteBit(PLCControllerPrismaticScanner.eBitOutput.PC_WELD_NG_JUDGE,
-                              WeldingCommon.Status.GetProcessingWeldingData().IsVisionNG || !_SuccessVisionResult ? true : false);
+                              WeldingCommon.Status.GetProcessingWeldingData().IsVisionNG || !_SuccessVisionResult);
 
             _PLC.WriteBit(PLCControllerPrismaticScanner.eBitOutput.PC_WELD_BUSY, true);
             Thread.Sleep(100);
@@ -1049,7 +1047,7 @@ namespace IxdaTec.Sequences
             }
 
             Log.I($"SeqComponentTeachingrun Complete Success;Welding Complete!");
-            int fakeBusyOFF = _PLC.WriteBit(PLCControllerPrismaticScanner.eBitOutput.PC_WELD_BUSY, false);
+            _PLC.WriteBit(PLCControllerPrismaticScanner.eBitOutput.PC_WELD_BUSY, false);
             Log.I("Weld Busy OFF!");
             _WeldEndTime = DateTime.Now;
             _WeldSpanTime = _WeldEndTime.Subtract(_WeldStartTime);
@@ -1246,7 +1244,7 @@ namespace IxdaTec.Sequences
             {
                 if (context.Devices[dev].IsActivated == false)
                 {
-                    result = result && false;
+                    result = false;
                 }
             }
             return result;

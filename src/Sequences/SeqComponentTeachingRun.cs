@@ -211,7 +211,7 @@ namespace IxdaTec.Sequences
 
             foreach (var deviceName in deviceNames)
             {
-                if (!context.Devices[deviceName].IsActivated) result &= false;
+                if (!context.Devices[deviceName].IsActivated) result = false;
             }
 
             return result;
@@ -274,8 +274,7 @@ namespace IxdaTec.Sequences
 
             #endregion DivideObjectsQueue
 
-            DateTime startTime = DateTime.Now;
-            context.PutValue(ContextKey.KEY_SEQUENCE_START_TIME, startTime);
+            context.PutValue(ContextKey.KEY_SEQUENCE_START_TIME, DateTime.Now);
 
             Log.D("ComponentTeachingRun Sequence CheckInitCondition", nameof(CheckInitCondition));
 
@@ -297,8 +296,7 @@ namespace IxdaTec.Sequences
 
         private bool CheckCondition_Interlock()
         {
-            bool result = AlarmManager.HasAlarmLevelHigh();
-            if (result)
+            if (AlarmManager.HasAlarmLevelHigh())
             {
                 Log.E("Clear Heavy Alarms For Welding!", nameof(CheckCondition_Interlock));
 
@@ -324,11 +322,9 @@ namespace IxdaTec.Sequences
                 return Ok();
             }
 
-            int intervalTimeBlowOn = _InitParam.IntervalTimeBlowOn;
-
             // blow supply on
             _IO._iOUnit.WriteDoBit((int)(PAIXIO.ePDOAddress.PDO_BLOW_SUPPLY), true);
-            Thread.Sleep(intervalTimeBlowOn);
+            Thread.Sleep(_InitParam.IntervalTimeBlowOn);
             Log.D(string.Format("[ComponentTeachingRun] Blow ON Complete"));
 
             return Ok();
@@ -502,8 +498,7 @@ namespace IxdaTec.Sequences
                 SelectedDrawObjectList = _DivideObjectsQueue.Peek(),
                 WeldingScannerListNo = this._WeldingScannerListNo,
             };
-            var pageNo = _SequenceSetting.LastPageNo;
-            Log.W($"page {pageNo}({Status.GetProcessingWeldingData().CellId}) : Cell Offset Value Check ; X : {_SystemParameter.CellPosMeasureCenterOffsetX} + {_InitParam.CellCenterOffsetX} ; Y : {_SystemParameter.CellPosMeasureCenterOffsetY} + {_InitParam.CellCenterOffsetY}");
+            Log.W($"page {_SequenceSetting.LastPageNo}({Status.GetProcessingWeldingData().CellId}) : Cell Offset Value Check ; X : {_SystemParameter.CellPosMeasureCenterOffsetX} + {_InitParam.CellCenterOffsetX} ; Y : {_SystemParameter.CellPosMeasureCenterOffsetY} + {_InitParam.CellCenterOffsetY}");
             Log.D(string.Format("[ComponentTeachingRun] Set UploadWelindList Seq Param"));
             return Ok(seqParam);
         }
@@ -599,9 +594,7 @@ namespace IxdaTec.Sequences
                 return Ok();
             }
 
-            int intervalTimeBlowOff = _InitParam.IntervalTimeBlowOff;
-
-            Thread.Sleep(intervalTimeBlowOff);
+            Thread.Sleep(_InitParam.IntervalTimeBlowOff);
 
             // blow supply off
             _IO._iOUnit.WriteDoBit((int)(PAIXIO.ePDOAddress.PDO_BLOW_SUPPLY), false);

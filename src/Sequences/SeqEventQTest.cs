@@ -198,7 +198,7 @@ namespace IxdaTec.Sequences
             MIL_ID originalImageID = MilEnvironment.CloneImage((MIL_ID)_GrabImage);
             MIL_ID overlayImageID = MilEnvironment.GetOverlayImage((MilCommon.IMilCameraDisplay)_CameraDisplay, originalImageID);
 
-            SeqVisionData_Param param2 = new SeqVisionData_Param
+            return SequenceAction.Ok(new SeqVisionData_Param
             {
                 originalImageID = originalImageID,
                 overlayImageID = overlayImageID,

@@ -175,15 +175,15 @@ namespace IxdaTec.Sequences
             // LBAD 데이터 Init - Input Data 예시
             _InputdataLBAD = new LBAD_Reulst_List();
 
-            _InputdataLBAD.nRecipeID = (short)1;
+            _InputdataLBAD.nRecipeID = 1;
             _InputdataLBAD.LotID = "Test_LotID_1";
             _InputdataLBAD.CellID = "Test_CellID_1";
             _InputdataLBAD.nResultFlag = "OK";
-            _InputdataLBAD.dRateDifference = (double)1.0;
-            _InputdataLBAD.dCenterX = (double)2.0;
-            _InputdataLBAD.dCenterY = (double)3.0;
-            _InputdataLBAD.dCircularity = (double)4.0;
-            _InputdataLBAD.dOuterDiameter = (double)5.0;
+            _InputdataLBAD.dRateDifference = 1.0;
+            _InputdataLBAD.dCenterX = 2.0;
+            _InputdataLBAD.dCenterY = 3.0;
+            _InputdataLBAD.dCircularity = 4.0;
+            _InputdataLBAD.dOuterDiameter = 5.0;
 
             Stream_LBAD_Result_List dataSet = new Stream_LBAD_Result_List(_InputdataLBAD);
 
@@ -251,9 +251,7 @@ namespace IxdaTec.Sequences
                 case "MessageNameJSON":
                     {
                         LBAD_Reulst_List request = data as LBAD_Reulst_List;
-                        LBAD_Reulst_List result;
-
-                        result = new LBAD_Reulst_List
+                        return new LBAD_Reulst_List
                         {
                             nRecipeID = request.nRecipeID,
                             LotID = request.LotID + "_stream",
@@ -265,15 +263,11 @@ namespace IxdaTec.Sequences
                             dCircularity = request.dCircularity + 1,
                             dOuterDiameter = request.dOuterDiameter + 1,
                         };
-
-                        return result;
                     }
 
                 case "MessageNameLBAD":
                     {
-                        Stream_LBAD_Result_List dataSet = new Stream_LBAD_Result_List(_InputdataLBAD);
-
-                        return dataSet;
+                        return new Stream_LBAD_Result_List(_InputdataLBAD);
                     }
             }
 
@@ -297,17 +291,17 @@ namespace IxdaTec.Sequences
             }
 
             // LBAD 데이터 Init - Input Data 예시
-            LBAD_Reulst_List _InputdataLBAD = new LBAD_Reulst_List();
+            LBAD_Reulst_List inputDataLBAD = new LBAD_Reulst_List();
 
-            _InputdataLBAD.nRecipeID = (short)1;
-            _InputdataLBAD.LotID = "Test_LotID_1";
-            _InputdataLBAD.CellID = "Test_CellID_1";
-            _InputdataLBAD.nResultFlag = "OK";
-            _InputdataLBAD.dRateDifference = (double)1.0;
-            _InputdataLBAD.dCenterX = (double)2.0;
-            _InputdataLBAD.dCenterY = (double)3.0;
-            _InputdataLBAD.dCircularity = (double)4.0;
-            _InputdataLBAD.dOuterDiameter = (double)5.0;
+            inputDataLBAD.nRecipeID = 1;
+            inputDataLBAD.LotID = "Test_LotID_1";
+            inputDataLBAD.CellID = "Test_CellID_1";
+            inputDataLBAD.nResultFlag = "OK";
+            inputDataLBAD.dRateDifference = 1.0;
+            inputDataLBAD.dCenterX = 2.0;
+            inputDataLBAD.dCenterY = 3.0;
+            inputDataLBAD.dCircularity = 4.0;
+            inputDataLBAD.dOuterDiameter = 5.0;
 
             // 서버로 요청 데이터를 보내고 응답 데이터를 수신합니다.
             object response2 = _Client.RequestNReply(inputDataLBAD, "MessageNameJSON");
@@ -341,15 +335,15 @@ namespace IxdaTec.Sequences
             // LBAD 데이터 Init - Input Data 예시
             _InputdataLBAD = new LBAD_Reulst_List();
 
-            _InputdataLBAD.nRecipeID = (short)1;
+            _InputdataLBAD.nRecipeID = 1;
             _InputdataLBAD.LotID = "Test_LotID_1";
             _InputdataLBAD.CellID = "Test_CellID_1";
             _InputdataLBAD.nResultFlag = "OK";
-            _InputdataLBAD.dRateDifference = (double)1.0;
-            _InputdataLBAD.dCenterX = (double)2.0;
-            _InputdataLBAD.dCenterY = (double)3.0;
-            _InputdataLBAD.dCircularity = (double)4.0;
-            _InputdataLBAD.dOuterDiameter = (double)5.0;
+            _InputdataLBAD.dRateDifference = 1.0;
+            _InputdataLBAD.dCenterX = 2.0;
+            _InputdataLBAD.dCenterY = 3.0;
+            _InputdataLBAD.dCircularity = 4.0;
+            _InputdataLBAD.dOuterDiameter = 5.0;
 
             // 서버로 요청 데이터를 보내고 응답 데이터를 수신합니다.
             string request = "1";

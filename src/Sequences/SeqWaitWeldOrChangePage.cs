@@ -245,8 +245,7 @@ namespace IxdaTec.Sequences
                 if (recipes[i] is Group)
                 {
                     var group = recipes[i] as Group;
-                    var subobj = group.SubObjects;
-                    UnpackRecipes(subobj);
+                    UnpackRecipes(group.SubObjects);
                 }
                 else
                 {
@@ -259,9 +258,9 @@ namespace IxdaTec.Sequences
         {
             if (ApplicationExt.IsSimulation) return true;
 
-            return (Convert.ToInt32(_LaserTruFiber.GetWriteInputWord(14)) == _CenterBeamPower &&
-                    Convert.ToInt32(_LaserTruFiber.GetWriteInputWord(15)) == _RingBeamPower &&
-                    Convert.ToInt32(_LaserTruFiber.GetWriteInputWord(16)) == _CenterRingRatio &&
+            return (_LaserTruFiber.GetWriteInputWord(14) == _CenterBeamPower &&
+                    _LaserTruFiber.GetWriteInputWord(15) == _RingBeamPower &&
+                    _LaserTruFiber.GetWriteInputWord(16) == _CenterRingRatio &&
                     _LaserTruFiber.GetLaserReady()); // 레이저 응답 체크
         }
 

@@ -225,8 +225,7 @@ namespace IxdaTec.Views
 
         private void OnCompleteAutoRun(SequenceActionResult res)
         {
-            if (res is SequenceActionResult seqRes && 
-                seqRes.Param is SeqAutoRunPrismaticScanner_OutParam outParam && outParam.Success)
+            if (res?.Param is SeqAutoRunPrismaticScanner_OutParam outParam && outParam.Success)
             {
                 MessageUtil.ShowSuccessToast($"Success SeqAutoRunPrismaticScanner");
             }
@@ -238,8 +237,7 @@ namespace IxdaTec.Views
 
         private void OnCompleteAutoRunTDC(SequenceActionResult res)
         {
-            if (res is SequenceActionResult seqRes &&
-                seqRes.Param is BraneVio.Sequences.SeqAutoRunTDC.SeqAutoRunTDC_OutParam outParam && outParam.Success)
+            if (res?.Param is BraneVio.Sequences.SeqAutoRunTDC.SeqAutoRunTDC_OutParam outParam && outParam.Success)
             {
                 MessageUtil.ShowSuccessToast($"Success SeqAutoRunTDC");
             }

@@ -341,7 +341,7 @@ namespace BraneVio.Sequences
             {
                 NeedSetLaserTiming = _InitParam.NeedSetLaserTiming,  // 함수에서 체크
                 IncludeListStartEnd = true,
-                CellMeasureCenterOffsetX = -0,
+                CellMeasureCenterOffsetX = 0,
                 CellMeasureCenterOffsetY = 0,
                 SelectedDrawObjectList = _SelectedObjectList,
                 WeldingScannerListNo = _WeldingScannerListNo,
@@ -493,7 +493,7 @@ namespace BraneVio.Sequences
 
             #endregion Start Scanner List
             #region Save Record
-            var orgDT = _Scanner.GetTime();
+            _Scanner.GetTime();
             startDT = DateTime.Now;
 
             _WeldingSpanTime = DateTime.Now.Subtract(startDT);
@@ -716,7 +716,7 @@ namespace BraneVio.Sequences
             {
                 if (!context.Devices[deviceName].IsActivated)
                 {
-                    isAvailability &= isAvailability ? false : false;
+                    isAvailability = false;
                 }
             }
             Log.I($"[CheckDeviceReady] 노드 End", nameof(CheckDeviceReady));
